@@ -1,0 +1,80 @@
+using Hi.Disp;
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+
+namespace Hi.Disp
+{
+    public static class DispFrameUtil
+    {
+        /// <summary>
+        /// Configs are stored per key and shared. Callers mutate the returned config in place
+        /// instead of getting a copy.
+        /// </summary>
+        public static ConcurrentDictionary<object,DispEngineConfig> KeyToDispEngineConfigDictionary=>DispFrameUtil._keyToDispEngineConfigDictionaryVar;
+
+        private static Action<string,DispEngineConfig> _updateByDispEngineConfigFunc;
+        public static Action<string,DispEngineConfig> UpdateByDispEngineConfigFunc
+        {
+            get=>DispFrameUtil._updateByDispEngineConfigFunc;
+            set=>DispFrameUtil._updateByDispEngineConfigFunc=value;
+        }
+
+        /// <summary>
+        /// An unknown key does nothing, and the callback is not invoked.
+        /// </summary>
+        public static void UpdateFrame(string key)
+        {
+            if(DispFrameUtil.KeyToDispEngineConfigDictionary.TryGetValue(key,out var config))
+            {
+                DispFrameUtil.UpdateByDispEngineConfigFunc?.Invoke(key,config);
+            }
+        }
+        /// <summary>
+        /// With no displayees the config gets null. With one, it is used as is, even if null. With
+        /// several, they are wrapped in a DispList with the nulls dropped.
+        /// </summary>
+        public static DispEngineConfig Call(string key,params IDisplayee[] displayees)
+        {
+            IDisplayee currentDisplayee;
+            switch(displayees.Length)
+            {
+                case 0:
+                    currentDisplayee=null;
+                    break;
+                case 1:
+                    currentDisplayee=displayees[0];
+                    break;
+                default:
+                    currentDisplayee=new DispList(displayees.Where(a=>a!=null).ToArray());
+                    break;
+            }
+
+            DispEngineConfig dispEngineConfig;
+            if(DispFrameUtil.KeyToDispEngineConfigDictionary.TryGetValue(key,out dispEngineConfig))
+            {
+                // An existing config is reused, so earlier holders of it see the new displayee.
+                dispEngineConfig.Displayee=currentDisplayee;
+            }
+            else
+            {
+                dispEngineConfig=new DispEngineConfig(currentDisplayee);
+                DispFrameUtil.KeyToDispEngineConfigDictionary[key]=dispEngineConfig;
+            }
+
+            // The callback runs on every call, changed or not, and it may be unset.
+            DispFrameUtil.UpdateByDispEngineConfigFunc?.Invoke(key,dispEngineConfig);
+
+            return dispEngineConfig;
+        }
+
+        /// <summary>
+        /// Later Call invocations create fresh configs for the same keys.
+        /// </summary>
+        public static void ClearCache()
+        {
+            DispFrameUtil.KeyToDispEngineConfigDictionary.Clear();
+        }
+        private static readonly ConcurrentDictionary<object,DispEngineConfig> _keyToDispEngineConfigDictionaryVar=new ConcurrentDictionary<object,DispEngineConfig>();
+    }
+}

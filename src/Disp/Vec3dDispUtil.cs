@@ -1,0 +1,57 @@
+using Hi.Geom;
+using System.Collections.Generic;
+
+namespace Hi.Disp;
+
+public static class Vec3dDispUtil
+{
+    /// <summary>
+    /// Draws the points as an open line strip (<c>GL_LINE_STRIP</c>); the last point is not joined to the first.
+    /// </summary>
+    public static Drawing ToLineStripDrawing(this IList<vec3d_t> points)
+    {
+        // Three doubles per point; an empty list gives an empty buffer.
+        var B = new double[points.Count * 3];
+        var b = 0;
+        foreach (var c in points)
+        {
+            B[b++] = c.X;
+            B[b++] = c.Y;
+            B[b++] = c.Z;
+        }
+
+        return new Drawing(B, Stamp.V, 3 /*GL_LINE_STRIP*/);
+    }
+
+    public static void Display(this vec3d_t src, Bind bind)
+    {
+        // Primitive 0 is GL_POINTS, drawing a single point.
+        Drawing.Display(bind, [src.x, src.y, src.z], Stamp.V, 0);
+    }
+
+    /// <summary>
+    /// The caller chooses the stamp and primitive, and they must fit the flat x, y, z layout built
+    /// here.
+    /// </summary>
+    public static void Display(
+        Bind bind,
+        IList<vec3d_t> src,
+        Stamp stamp,
+        int glPrimitive)
+    {
+        var len = src.Count;
+        double[] a = new double[len * 3];
+        var i = 0;
+        var j = 0;
+
+        for (; i < len; i++)
+        {
+            var B = src[i];
+            a[j++] = B.x;
+            a[j++] = B.y;
+            a[j++] = B.z;
+        }
+
+        Drawing.Display(bind, a, stamp, glPrimitive);
+    }
+}
