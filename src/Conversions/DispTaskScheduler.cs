@@ -58,23 +58,22 @@ namespace Conversions
                         // only with no GL residents left.
                         if(DispEngine.IsOnDispThread&&DispEngine.GlResidentNum==0)
                         {
-                            DispEngine.WhenAllTasksCompletedAndNoneGlResident();
+                            DispEngine.DeleteDispContext();
                         }
                     }
                 }
                 catch(OperationCanceledException)
                 { }
-                while(TaskQueue.TryTake(out var t)&&tasks.Count<batchSize)
+                while(tasks.Count<batchSize&&TaskQueue.TryTake(out var t))
                 {
                     tasks.Add(t);
                 }
                 if(tasks.Count>0)
                 {
-                    // WhenLoopTasksReady is called only while this thread is not yet the display
-                    // thread.
+                    // The loop thread becomes the display thread only when work arrives.
                     if(!DispEngine.IsOnDispThread)
                     {
-                        DispEngine.WhenLoopTasksReady();
+                        DispEngine.CreateThreadLocalDispContext();
                     }
                     // One lock per batch, not per task, and it is released even if a task throws
                     // out of the loop.
@@ -90,7 +89,7 @@ namespace Conversions
             }
             if(DispEngine.IsOnDispThread)
             {
-                DispEngine.WhenAllTasksCompletedAndNoneGlResident();
+                DispEngine.DeleteDispContext();
             }
         }
 

@@ -50,6 +50,11 @@ namespace Conversions
 
         internal Hi.Geom.mat4d_t IsometricView;
 
+        internal BackgroundRgba br;
+        internal Hi.Geom.mat4d_t t;
+        internal Hi.Geom.mat4d_t PIXEL_PROJ;
+        internal Hi.Geom.mat4d_t MODEL;
+
         /// <summary>
         /// Only f is required, and the others default to null or zero. The returned pointer is
         /// released with DeleteEngine, and any delegate passed here must outlive the engine if
@@ -298,6 +303,12 @@ namespace Conversions
             DispEngine2* disp_engine_p,
             int b
         );
+
+        [DllImport("core.dll", EntryPoint = "disp_engine__use_pixel_projection")]
+        internal static extern unsafe void UsePixelProjection(
+            DispEngine2* disp_engine_p,
+            int b
+        );
     };
 
     [StructLayout(LayoutKind.Sequential)]
@@ -382,5 +393,18 @@ namespace Conversions
         internal float OffsetY;
         internal float ScaleX;
         internal float ScaleY;
+    }
+
+    /// <summary>
+    /// Background colour and opacity, four floats embedded by value in DispEngine2 after the view
+    /// presets.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct BackgroundRgba
+    {
+        internal float r;
+        internal float g;
+        internal float b;
+        internal float a;
     }
 }

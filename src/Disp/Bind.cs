@@ -54,14 +54,14 @@ public unsafe class Bind(Hi.Native.bind_t* p) : IDisposable
         set { bind->sparkle_rate = value; }
     }
     
-    internal unsafe mat4d_t ModelMat() { return new mat4d_t(bind->K); }
+    internal unsafe mat4d_t ModelMat() { return new mat4d_t(bind->reservedMat0); }
 
-    internal unsafe mat4d_t InvModelMat() { return new mat4d_t(bind->j); }
+    internal unsafe mat4d_t InvModelMat() { return new mat4d_t(bind->reservedMat1); }
 
-    internal unsafe mat4d_t ModelViewMat() { return new mat4d_t(bind->J); }
+    internal unsafe mat4d_t ModelViewMat() { return new mat4d_t(bind->reservedMat2); }
 
 
-    internal unsafe double ModelScale() { return bind->m; }
+    internal unsafe double ModelScale() { return bind->reservedDouble0; }
 
     MatStack modelMatStack = new MatStack();
     public MatStack ModelMatStack => modelMatStack;
@@ -81,18 +81,18 @@ public unsafe class Bind(Hi.Native.bind_t* p) : IDisposable
     /// Any nonzero native flag reads as true.
     /// </summary>
     public unsafe bool IsPickingMode => Convert.ToBoolean(bind->is_picking_mode);
-    public unsafe double Reciprocal_vs_scale => bind->M; 
+    public unsafe double Reciprocal_vs_scale => bind->reservedDouble1; 
     public unsafe MvpBoxRelation GetMvpBoxRelation(vec3d_t center, double r)
     {
         // The copy gives the ref argument its own local, so the native call never writes into the
         // caller's vector.
         vec3d_t _center = new vec3d_t(center);
-        return Native.bind_t.A(bind, ref _center, r);
+        return Native.bind_t.bind__getMvpBoxRelation(bind, ref _center, r);
     }
 
     public unsafe void PushColor()
     {
-        Native.bind_t.d(bind);
+        Native.bind_t.bind__push_color(bind);
     }
 
     public unsafe void PushColorByRgb(vec3d_t? rgb)
@@ -100,15 +100,15 @@ public unsafe class Bind(Hi.Native.bind_t* p) : IDisposable
         if (rgb != null)
         {
             var _rgb = new vec3d_t((vec3d_t)rgb);
-            Native.bind_t.A(bind, ref _rgb);
+            Native.bind_t.bind__push_load_color(bind, ref _rgb);
         }
         else
-            Native.bind_t.d(bind);
+            Native.bind_t.bind__push_color(bind);
     }
     public unsafe void PushColorByRgb(double r, double g, double b)
     {
         var rgb = new vec3d_t(r, g, b);
-        Native.bind_t.A(bind, ref rgb);   
+        Native.bind_t.bind__push_load_color(bind, ref rgb);   
     }
 
     public void PushColorByHsl(vec3d_t hsl)
@@ -153,17 +153,17 @@ public unsafe class Bind(Hi.Native.bind_t* p) : IDisposable
 
     public unsafe void PopColor()
     {
-        Native.bind_t.E(bind);
+        Native.bind_t.bind__pop_color(bind);
     }
 
     public unsafe void PushPointSize()
     {
-        Native.bind_t.e(bind);
+        Native.bind_t.bind__push_point_size(bind);
     }
     
     public unsafe void PushPointSize(float pointSize)
     {
-        Native.bind_t.A(bind, pointSize);
+        Native.bind_t.bind__push_load_point_size(bind, pointSize);
     }
 
     public void PushPointSize(double pointSize)
@@ -173,37 +173,37 @@ public unsafe class Bind(Hi.Native.bind_t* p) : IDisposable
 
     public unsafe void PopPointSize()
     {
-        Native.bind_t.F(bind);
+        Native.bind_t.bind__pop_point_size(bind);
     }
 
     public unsafe void PushLineWidth()
     {
-        Native.bind_t.f(bind);
+        Native.bind_t.bind__push_line_width(bind);
     }
     
     public unsafe void PushLineWidth(double lineWidth)
     {
-        Native.bind_t.a(bind, (float)lineWidth);
+        Native.bind_t.bind__push_load_line_width(bind, (float)lineWidth);
     }
 
     public unsafe void PopLineWidth()
     {
-        Native.bind_t.G(bind);
+        Native.bind_t.bind__pop_line_width(bind);
     }
         
     public unsafe void PushPixelMode()
     {
-        Native.bind_t.b(bind);
+        Native.bind_t.bind__push_pixel_mode(bind);
     }
 
     public unsafe void PushNoRotationPixelMode()
     {
-        Native.bind_t.C(bind);
+        Native.bind_t.bind__push_no_rotation_pixel_mode(bind);
     }
 
     public unsafe void PushCoveringPixelMode()
     {
-        Native.bind_t.c(bind);
+        Native.bind_t.bind__push_covering_pixel_mode(bind);
     }
     
     bool _disposedValue = false;

@@ -10,16 +10,17 @@ using System.Threading.Tasks;
 using Hi.Geom;
 using Hi.Native;
 using Hi.Licenses;
+using Conversions;
 
 namespace Hi.Disp {
 	public unsafe class DispEngine : IDisposable, IGetDispEngine {
 		public const string CoreDll = "core.dll";
 		static bool IsInitialized { get; set; } = false;
 		public static bool EnableSuppressDefaultLogo {
-			get => CSharp.c.get_suppress_hi_hard_logo()!=0;
+			get => DispEngine2.GetEnableSuppressDefaultLogo()!=0;
 			set {
 				if (License.IsLoggedIn(AuthFeature.SuppressDefaultLogo))
-					CSharp.c.set_suppress_hi_hard_logo(value ? 1 : 0);
+					DispEngine2.SetEnableSuppressDefaultLogo(value ? 1 : 0);
 				else
 					throw new InvalidOperationException($"Set {nameof(AuthFeature.SuppressDefaultLogo)} feature in License.cs and the license server.");
 			}
@@ -28,7 +29,7 @@ namespace Hi.Disp {
 		#region thread_local
 		static readonly ConcurrentDictionary<IntPtr, DispEngine> allEngines = new();
 		
-		static CSharp.f DispThread { get; set; } = null;
+		static DispTaskScheduler DispThread { get; set; } = null;
 		
 		[ThreadStatic] static bool isSnapshotFrame = false;
 		[ThreadStatic] static int lockCount = 0;
@@ -89,7 +90,7 @@ namespace Hi.Disp {
 
 			ContextProjDepth = IsGlAvailable ? proj_depth : 0;
 
-			DispThread = new CSharp.f();
+			DispThread = new DispTaskScheduler();
 			Pickable.Init();
 
 			IsInitialized = true;
@@ -113,7 +114,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.clear_cache(this_);
+				DispEngine2.ClearCache(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -226,16 +227,16 @@ namespace Hi.Disp {
 
 		
 		
-		public static TimeSpan DisplayThreadIdleRelease => CSharp.f.cRefreshingPeriod;
+		public static TimeSpan DisplayThreadIdleRelease => DispTaskScheduler.IdleTimeout;
 
 		public static Task EnqueueTask(Task task) {
-			return DispThread?.EnqueueTask(task);
+			return DispThread?.Schedule(task);
 		}
 		public static Task<T> EnqueueTask<T>(Task<T> task) {
-			return DispThread?.EnqueueTask(task);
+			return DispThread?.Schedule(task);
 		}
 		public static Task EnqueueDispose(IDisposable disposable) {
-			return DispThread?.EnqueueDispose(disposable);
+			return DispThread?.ScheduleDisposable(disposable);
 		}
 
         
@@ -317,7 +318,7 @@ namespace Hi.Disp {
 
 
 		#region member
-		internal CSharp.c* this_;
+		internal DispEngine2* this_;
 
 		public IDisplayee Displayee { get; set; }
 
@@ -436,7 +437,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return new mat4d_t();
 
 				try {
-					return this_->DRAWING_VIEW;
+					return *DispEngine2.GetView(this_);
 				}
 				finally {
 					ExitInUseRegion();
@@ -447,7 +448,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->DRAWING_VIEW = value;
+					*DispEngine2.GetView(this_) = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -486,7 +487,7 @@ namespace Hi.Disp {
 				try {
 					// The native period is in milliseconds. Convert.ToInt32 throws if the value
 					// does not fit in an int.
-					return new TimeSpan(0, 0, 0, 0, Convert.ToInt32(CSharp.c.GetRefreshingPeriod(this_)));
+					return new TimeSpan(0, 0, 0, 0, Convert.ToInt32(DispEngine2.GetRoutinePeriod(this_)));
 				}
 				finally {
 					ExitInUseRegion();
@@ -497,7 +498,7 @@ namespace Hi.Disp {
 
 				try {
 					var refreshingPeriod = Convert.ToInt64(value.TotalMilliseconds);
-					CSharp.c.SetRefreshingPeriod(this_, refreshingPeriod);
+					DispEngine2.SetRoutinePeriod(this_, refreshingPeriod);
 				}
 				finally {
 					ExitInUseRegion();
@@ -510,7 +511,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					CSharp.c.set_idle_backoff_heartbeat_period(this_, Convert.ToInt32(value.TotalMilliseconds));
+					DispEngine2.SetIdleBackoffHeartbeatMs(this_, Convert.ToInt32(value.TotalMilliseconds));
 				}
 				finally {
 					ExitInUseRegion();
@@ -523,7 +524,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					CSharp.c.set_suppress_hover_pick_while_dragging(this_, value ? 1 : 0);
+					DispEngine2.SetSuppressHoverPickWhileDragging(this_, value ? 1 : 0);
 				}
 				finally {
 					ExitInUseRegion();
@@ -534,9 +535,9 @@ namespace Hi.Disp {
 
 
 		#region method
-		readonly CSharp.__feed_bind_func feed_bind = null;
+		readonly BindCallback feed_bind = null;
 		readonly expand_to_box3d_func_t unframedbox_transform = null;
-		readonly CSharp.__recved_framedata_p recved_framedata = null;
+		readonly SnapshotCallback recved_framedata = null;
 
 		void Feed_bind(void* this_, bind_t* bind) {
 			EnterInUseRegionInThreadContext();
@@ -562,7 +563,7 @@ namespace Hi.Disp {
 			}
 		}
 
-		void Recved_framedata(CSharp.FrameData* f, void* extern_appdata) {
+		void Recved_framedata(Surface* f, void* extern_appdata) {
 			EnterInUseRegionInThreadContext();
 
 			try {
@@ -571,7 +572,7 @@ namespace Hi.Disp {
 				// frame pointer.
 				if (handler == null || (nuint)(nint)f == 0) return;
 
-				handler(f->image_pointer, f->image_width, f->image_height,
+				handler(f->Data, f->Width, f->Height,
 					FramePins.Create(f, cPins));
 			}
 			finally {
@@ -589,7 +590,7 @@ namespace Hi.Disp {
 			feed_bind = Feed_bind;
 			unframedbox_transform = Unframedbox_transform;
 			recved_framedata = Recved_framedata;
-			this_        = CSharp.c.new_DRAWING_ENGINE(feed_bind, null, unframedbox_transform, null, recved_framedata, null);
+			this_        = DispEngine2.CreateEngine(feed_bind, null, unframedbox_transform, null, recved_framedata, null);
 
 			// The key is the native engine pointer, which lets code that holds only the native
 			// handle find the managed engine.
@@ -602,7 +603,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.start_framework(this_, panelWidth, panelHeight);
+				DispEngine2.Start(this_, panelWidth, panelHeight);
 			}
 			finally {
 				ExitInUseRegion();
@@ -613,7 +614,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.terminate_framework(this_);
+				DispEngine2.Terminate(this_);
 			} finally {
 				ExitInUseRegion();
 			}
@@ -623,7 +624,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.use_pixel_projection(this_, con ? 1 : 0);
+				DispEngine2.UsePixelProjection(this_, con ? 1 : 0);
 			}
 			finally {
 				ExitInUseRegion();
@@ -634,7 +635,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.translate_random(this_, delta_x, delta_y);
+				DispEngine2.TranslateView(this_, delta_x, delta_y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -645,7 +646,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.rotate_random(this_, delta_x, delta_y);
+				DispEngine2.RotateView(this_, delta_x, delta_y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -676,7 +677,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.rotate_without_height_adjustment(this_, delta_x, delta_y);
+				DispEngine2.RotateViewWithoutHeightAdjustment(this_, delta_x, delta_y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -687,7 +688,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.set_DRAWING_VIEW_to_home_view(this_);
+				DispEngine2.SetViewToHomeView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -698,7 +699,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.set_DRAWING_VIEW_to_front_view(this_);
+				DispEngine2.SetViewToFrontView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -709,7 +710,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.set_DRAWING_VIEW_to_right_view(this_);
+				DispEngine2.SetViewToSideView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -720,7 +721,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.set_DRAWING_VIEW_to_top_view(this_);
+				DispEngine2.SetViewToTopView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -731,7 +732,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.set_DRAWING_VIEW_to_isometric_view(this_);
+				DispEngine2.SetViewToIsometricView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -749,7 +750,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return false;
 
 				try {
-					return this_->DRAWING_SCREEN.is_visible != 0;
+					return this_->PanelState.is_visible != 0;
 				}
 				finally {
 					ExitInUseRegion();
@@ -761,9 +762,9 @@ namespace Hi.Disp {
 
 				try {
 					if (value)
-						CSharp.c.set_drawing_screen_to_visible(this_);
+						DispEngine2.Show(this_);
 					else
-						CSharp.c.set_drawing_screen_to_invisible(this_);
+						DispEngine2.Hide(this_);
 				}
 				finally {
 					ExitInUseRegion();
@@ -775,7 +776,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.resize_drawing_screen(this_, w, h);
+				DispEngine2.Resize(this_, w, h);
 			}
 			finally {
 				ExitInUseRegion();
@@ -787,7 +788,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return 0;
 
 				try {
-					return this_->DRAWING_SCREEN.cursor_x;
+					return this_->PanelState.cursor_x;
 				}
 				finally {
 					ExitInUseRegion();
@@ -798,7 +799,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->DRAWING_SCREEN.cursor_x = value;
+					this_->PanelState.cursor_x = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -811,7 +812,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return 0;
 
 				try {
-					return this_->DRAWING_SCREEN.cursor_y;
+					return this_->PanelState.cursor_y;
 				}
 				finally {
 					ExitInUseRegion();
@@ -822,7 +823,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->DRAWING_SCREEN.cursor_y = value;
+					this_->PanelState.cursor_y = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -835,7 +836,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return 0;
 
 				try {
-					return this_->DRAWING_SCREEN.cursor_pre_x;
+					return this_->PanelState.cursor_pre_x;
 				}
 				finally {
 					ExitInUseRegion();
@@ -846,7 +847,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->DRAWING_SCREEN.cursor_pre_x = value;
+					this_->PanelState.cursor_pre_x = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -859,7 +860,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return 0;
 
 				try {
-					return this_->DRAWING_SCREEN.cursor_pre_y;
+					return this_->PanelState.cursor_pre_y;
 				}
 				finally {
 					ExitInUseRegion();
@@ -870,7 +871,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->DRAWING_SCREEN.cursor_pre_y = value;
+					this_->PanelState.cursor_pre_y = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -890,7 +891,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.press_key(this_, key);
+				DispEngine2.KeyPress(this_, key);
 			}
 			finally {
 				ExitInUseRegion();
@@ -903,7 +904,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.release_key(this_, key);
+				DispEngine2.KeyRelease(this_, key);
 			}
 			finally {
 				ExitInUseRegion();
@@ -916,7 +917,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.press_mouse_button(this_, button);
+				DispEngine2.MousePress(this_, button);
 			}
 			finally {
 				ExitInUseRegion();
@@ -929,7 +930,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.release_mouse_button(this_, button);
+				DispEngine2.MouseRelease(this_, button);
 			}
 			finally {
 				ExitInUseRegion();
@@ -942,7 +943,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return false;
 
 			try {
-				return this_->DRAWING_SCREEN.IsKeyPressed(key);
+				return this_->PanelState.IsKeyPressed(key);
 			}
 			finally {
 				ExitInUseRegion();
@@ -953,7 +954,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return false;
 
 			try {
-				return this_->DRAWING_SCREEN.IsMouseButtonPressed(mouseButton);
+				return this_->PanelState.IsMouseButtonPressed(mouseButton);
 			}
 			finally {
 				ExitInUseRegion();
@@ -964,7 +965,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.drag_mouse(this_, x, y, ref mouse_button_table);
+				DispEngine2.TransformViewByMouseDrag(this_, x, y, ref mouse_button_table);
 			}
 			finally {
 				ExitInUseRegion();
@@ -975,7 +976,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.move_mouse(this_, x, y);
+				DispEngine2.MouseMove(this_, x, y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -988,7 +989,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.leave_mouse_from_window(this_);
+				DispEngine2.MouseLeave(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -999,7 +1000,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.tumble_mouse_wheel(this_, deltaX, deltaY, zooming_ratio);
+				DispEngine2.TransformViewByMouseWheelMoving(this_, deltaX, deltaY, zooming_ratio);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1010,7 +1011,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.scroll_mouse_wheel(this_, deltaX, deltaY);
+				DispEngine2.MouseWheelMove(this_, deltaX, deltaY);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1021,7 +1022,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				CSharp.c.press_key_down(this_, key, ref table);
+				DispEngine2.TransformViewByKeyPressing(this_, key, ref table);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1188,7 +1189,7 @@ namespace Hi.Disp {
 						// The engine is removed from the registry before deletion so that
 						// FinishDisp and other lookups never see a freed pointer.
 						allEngines.TryRemove((nint)this_, out _);
-						CSharp.c.delete_DRAWING_ENGINE(this_);
+						DispEngine2.DeleteEngine(this_);
 						this_ = null;
 					}
 				} finally {
@@ -1209,7 +1210,7 @@ namespace Hi.Disp {
 
 
 		#region snapshot
-		internal void Snapshot(CSharp.__recved_framedata_p cb, void* userData) {
+		internal void Snapshot(SnapshotCallback cb, void* userData) {
 			if (!TryEnterInUseRegion()) return;
 
 			// The previous value is restored rather than reset, so a snapshot taken inside another
@@ -1218,7 +1219,7 @@ namespace Hi.Disp {
 			var prev = isSnapshotFrame;
 			try {
 				isSnapshotFrame = true;
-				CSharp.c.snapshot(this_, cb, userData);
+				DispEngine2.Snapshot(this_, cb, userData);
 			}
 			finally {
 				isSnapshotFrame = prev;
@@ -1232,20 +1233,20 @@ namespace Hi.Disp {
 			// Copies the pixels into a managed array inside the callback, because the native frame
 			// buffer is only read while the callback runs. The size is width * height * 4 bytes,
 			// so 640x480 gives 1,228,800 bytes.
-			void CaptureToFile(CSharp.FrameData* frame, void* userData) =>
+			void CaptureToFile(Surface* frame, void* userData) =>
 				WriteBmp(filePath,
-				         new Span<byte>((void*)frame->image_pointer, frame->image_width * frame->image_height * 4).ToArray(),
-				         frame->image_width, frame->image_height);
+				         new Span<byte>((void*)frame->Data, frame->Width * frame->Height * 4).ToArray(),
+				         frame->Width, frame->Height);
 			Snapshot(CaptureToFile, null);
 		}
 
-		internal void Snapshot(CSharp.__recved_framedata_p cb, void* userData, int panelWidth, int panelHeight) {
+		internal void Snapshot(SnapshotCallback cb, void* userData, int panelWidth, int panelHeight) {
 			if (!TryEnterInUseRegion()) return;
 
 			var prev = isSnapshotFrame;
 			try {
 				isSnapshotFrame = true;
-				CSharp.c.snapshot_with_panel_size(this_, cb, userData, panelWidth, panelHeight);
+				DispEngine2.SnapshotWithPanelSize(this_, cb, userData, panelWidth, panelHeight);
 			}
 			finally {
 				isSnapshotFrame = prev;
@@ -1256,10 +1257,10 @@ namespace Hi.Disp {
 		
 		
 		public void Snapshot(string filePath, int panelWidth, int panelHeight) {
-			void CaptureToFile(CSharp.FrameData* frame, void* userData) =>
+			void CaptureToFile(Surface* frame, void* userData) =>
 				WriteBmp(filePath,
-				         new Span<byte>((void*)frame->image_pointer, frame->image_width * frame->image_height * 4).ToArray(),
-				         frame->image_width, frame->image_height);
+				         new Span<byte>((void*)frame->Data, frame->Width * frame->Height * 4).ToArray(),
+				         frame->Width, frame->Height);
 			Snapshot(CaptureToFile, null, panelWidth, panelHeight);
 		}
 

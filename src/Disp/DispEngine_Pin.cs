@@ -170,5 +170,25 @@ namespace Hi.Disp
             this.ProjDepth=ProjDepth;
             this.Pins=Pins;
         }
+
+        /// <summary>
+        /// Reads one native frame: Info.Id is the serial, Info.Weight the projection depth, a
+        /// nonzero Info.Width and Info.Height the area whose pixels changed, and Info.Tag the number
+        /// of pins that Owner points at, each with its pick id in Count. Names are decoded through
+        /// the scratch's cache, and PinsChanged tells the pins from those of the scratch's last
+        /// frame.
+        /// </summary>
+        internal static unsafe FramePins Create(Conversions.Surface* f,FramePinScratchField scratch)
+        {
+            var pins=new PinRecord[f->Owner==null?0:f->Info.Tag];
+            for(var i=0;i<pins.Length;i++)
+            {
+                var pin=f->Owner+i;
+                pins[i]=new PinRecord(scratch.Names.GetCachedString(i,&pin->Buffer.Value),pin->PivotX,pin->PivotY,pin->PivotZ,pin->Count,(PinFlags)pin->Flags);
+            }
+            var pinsChanged=!pins.AsSpan().SequenceEqual(scratch.LastPins);
+            scratch.LastPins=pins;
+            return new FramePins((long)f->Info.Id,f->Info.Width>0&&f->Info.Height>0,pinsChanged,f->Width,f->Height,f->Info.Weight,pins);
+        }
     }
 }

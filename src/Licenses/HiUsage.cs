@@ -24,6 +24,7 @@ public static class UsageFeature
     public const string PlayMotionFixed       = "play.motion.fixed";
     public const string PlayMotionFeedPerCycle = "play.motion.feed-per-cycle";   //'每转进给'
     public const string PlayMotionFeedPerTooth = "play.motion.feed-per-tooth";   //'每齿进给'
+    public const string PlaySpeed     = "play.speed";
 
     /// <summary>
     /// Ordinal set of every identifier above; a new constant is not recognised by lookups against
@@ -34,7 +35,7 @@ public static class UsageFeature
         NcRun, OptNc, ClToNc, GeomDiff, ShotFiles, ToolCreate,
         ProjectNew, ProjectLoad, EquipmentEdit, SoftNcBrand,
         PlayCollision, PlayPhysics,
-        PlayMotionFixed, PlayMotionFeedPerCycle, PlayMotionFeedPerTooth
+        PlayMotionFixed, PlayMotionFeedPerCycle, PlayMotionFeedPerTooth, PlaySpeed
     };
 }
 

@@ -4,8 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-using dw;
-
 namespace Hi.Licenses
 {
     /// <summary>

@@ -415,23 +415,3 @@ public static class UsageMeter {
         }
     }
 }
-
-/// <summary>One atomically drained batch of collected usage state, handed back to the payload
-/// builder and, on transport failure, to <see cref="UsageMeter.ReopenOnFailure"/>.</summary>
-public sealed class UsagePending {
-    public long Steps;
-    public long FeedbackSteps;
-    public List<UsageReportDraft>
-    Closed { get; init; } = new();
-}
-
-/// <summary>A point-in-time copy of <see cref="UsageMeter"/>'s pending state.</summary>
-public sealed class UsageMeterSnapshot {
-    public long PendingSteps;
-    public UsageReportDraft? OpenReport;
-
-    /// <summary>Number the current play has.</summary>
-    public uint PlaySeq;
-
-    public int ClosedCount;
-}

@@ -5,6 +5,7 @@ using Hi.Geom.Topo;
 using Resources.Text;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 #pragma warning disable CA2211, CS8632
 
 namespace Hi.Geom.Topo;
@@ -46,6 +47,12 @@ public partial class TopoStl3Hfr : IDisplayee, IExpandToBox3d, IDisposable
     }
     public TopoStl3Hfr(Stl stl, decimal fractionResolution)
         : this(stl.Tris, fractionResolution) { }
+    /// <summary>
+    /// Each corner is snapped to the fractionResolution grid, so corners that meet on the grid
+    /// become one point.
+    /// </summary>
+    public TopoStl3Hfr(IReadOnlyList<Triangle3Double> tris, decimal fractionResolution)
+        : this(tris.Select(t => new[] { new Vec3Hfr(t.P0, fractionResolution), new Vec3Hfr(t.P1, fractionResolution), new Vec3Hfr(t.P2, fractionResolution) }).ToArray()) { }
     public int Count => TtStock.Count;
     /// <summary>
     /// The mesh is closed only when every line has a reverse line that belongs to a triangle; one

@@ -33,7 +33,7 @@ public class TopoStl3HfrFlatDisplayee : IDisplayee, IExpandToBox3d, IDisposable
         // Three corners per triangle, each a normal plus a position of three doubles: 10 triangles
         // take 10 * 3 * 6 = 180 doubles, matching Stamp.NV.
         var buffer = new double[count * 3 * 6];
-        var span = Tri3dDispUtil.GetVec3dSpan(buffer, 0, buffer.Length);
+        var span = Tri3dDispUtil.GetSpan(buffer, 0, buffer.Length);
         var i = 0;
         foreach (var tri in Source.TtStock.Tris)
         {
@@ -71,7 +71,7 @@ public class TopoStl3HfrFlatDisplayee : IDisplayee, IExpandToBox3d, IDisposable
     public void Display(Bind bind)
     {
         // The outline is drawn first, black at width 1, and the faces after it.
-        using (new LineWidthSwap(1))
+        using (new LineWidthSwap(bind, 1))
             using (new RgbSwap(bind, new(0, 0, 0)))
                 GetOutlineDrawing()?.Display(bind);
         GetFaceDrawing()?.Display(bind);

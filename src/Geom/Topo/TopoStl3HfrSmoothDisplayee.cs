@@ -120,7 +120,7 @@ public class TopoStl3HfrSmoothDisplayee : IDisplayee, IExpandToBox3d, IDisposabl
         var count = Source.TtStock.Count;
         if (count == 0) return null;
         var buffer = new double[count * 3 * 6];
-        var span = Tri3dDispUtil.GetVec3dSpan(buffer, 0, buffer.Length);
+        var span = Tri3dDispUtil.GetSpan(buffer, 0, buffer.Length);
         var i = 0;
         foreach (var tri in Source.TtStock.Tris)
         {
