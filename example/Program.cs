@@ -33,3 +33,4 @@ engine.Start(320, 240);
 engine.Snapshot(file, 320, 240);
 Console.WriteLine($"snapshot: {file}");
 DispEngine.FinishDisp();
+Console.WriteLine($"engine disposed: {engine.IsDisposed}");

@@ -359,7 +359,7 @@ typedef struct { char name[64]; } pin_draw_t;
 
 EXPORT pin_draw_t* PinDraw_Ctor(const char* name) {
     pin_draw_t* p = calloc(1, sizeof *p);
-    strncpy(p->name, name, sizeof p->name);
+    memcpy(p->name, name, strnlen(name, sizeof p->name)); /* 64 bytes, ended by a zero if shorter */
     return p;
 }
 
