@@ -107,15 +107,17 @@ typedef struct {
 } frame_t;
 
 typedef struct {
+    float value, saved[STACK_CAP];
+    int count;
+} float_stack_t;
+
+typedef struct {
     bind_t pub;
     frame_t* frame;
     int mode;
     vec3f_t colors[STACK_CAP];
     int color_count;
-    float point_size, point_sizes[STACK_CAP];
-    int point_size_count;
-    float line_width, line_widths[STACK_CAP];
-    int line_width_count;
+    float_stack_t point_size, line_width;
 } stub_bind_t;
 
 typedef struct {
@@ -405,35 +407,25 @@ EXPORT void bind__pop_color(bind_t* b) {
     if (sb->color_count > 0) b->rgb = sb->colors[--sb->color_count];
 }
 
-EXPORT void bind__push_point_size(bind_t* b) {
-    stub_bind_t* sb = (stub_bind_t*)b;
-    if (sb->point_size_count < STACK_CAP) sb->point_sizes[sb->point_size_count++] = sb->point_size;
+static void push_float(float_stack_t* s) {
+    if (s->count < STACK_CAP) s->saved[s->count++] = s->value;
 }
 
-EXPORT void bind__push_load_point_size(bind_t* b, float size) {
-    bind__push_point_size(b);
-    ((stub_bind_t*)b)->point_size = size;
+static void pop_float(float_stack_t* s) {
+    if (s->count > 0) s->value = s->saved[--s->count];
 }
 
-EXPORT void bind__pop_point_size(bind_t* b) {
-    stub_bind_t* sb = (stub_bind_t*)b;
-    if (sb->point_size_count > 0) sb->point_size = sb->point_sizes[--sb->point_size_count];
+static void push_load_float(float_stack_t* s, float value) {
+    push_float(s);
+    s->value = value;
 }
 
-EXPORT void bind__push_line_width(bind_t* b) {
-    stub_bind_t* sb = (stub_bind_t*)b;
-    if (sb->line_width_count < STACK_CAP) sb->line_widths[sb->line_width_count++] = sb->line_width;
-}
-
-EXPORT void bind__push_load_line_width(bind_t* b, float width) {
-    bind__push_line_width(b);
-    ((stub_bind_t*)b)->line_width = width;
-}
-
-EXPORT void bind__pop_line_width(bind_t* b) {
-    stub_bind_t* sb = (stub_bind_t*)b;
-    if (sb->line_width_count > 0) sb->line_width = sb->line_widths[--sb->line_width_count];
-}
+EXPORT void bind__push_point_size(bind_t* b) { push_float(&((stub_bind_t*)b)->point_size); }
+EXPORT void bind__push_load_point_size(bind_t* b, float size) { push_load_float(&((stub_bind_t*)b)->point_size, size); }
+EXPORT void bind__pop_point_size(bind_t* b) { pop_float(&((stub_bind_t*)b)->point_size); }
+EXPORT void bind__push_line_width(bind_t* b) { push_float(&((stub_bind_t*)b)->line_width); }
+EXPORT void bind__push_load_line_width(bind_t* b, float width) { push_load_float(&((stub_bind_t*)b)->line_width, width); }
+EXPORT void bind__pop_line_width(bind_t* b) { pop_float(&((stub_bind_t*)b)->line_width); }
 
 /* Pixel modes take later vertices as panel pixels, x right and y down; the covering mode draws
    on top of everything, which the stand-in, with no depth, does anyway. */
@@ -536,7 +528,7 @@ static void make_frame(engine_t* e, int w, int h, frame_func_t cb, void* ctx) {
     b->reservedDouble0 = sqrt(mv[0] * mv[0] + mv[1] * mv[1] + mv[2] * mv[2]);
     b->reservedDouble1 = b->reservedDouble0 > 0 ? 1 / b->reservedDouble0 : 0;
     b->pixel_width_on_model = w > 0 && b->projMat.a[0] != 0 ? 2 / (fabs(b->projMat.a[0]) * w * b->reservedDouble0) : 0;
-    sb->point_size = sb->line_width = 1;
+    sb->point_size.value = sb->line_width.value = 1;
     if (w > 0) e->view_units_per_pixel = 2 / (sx * w);
 
     size_t size = (size_t)w * h * 4;
