@@ -29,6 +29,8 @@ public unsafe struct bind_t
 
     /// <summary>
     /// Reserved slots keep the struct size equal to the native one; do not remove or reorder them.
+    /// Bind reads the model, inverse model and model-view matrices from reservedMat0 to 2, and the
+    /// model-view scale and its reciprocal from reservedDouble0 and 1.
     /// </summary>
     internal int reservedInt;
     internal mat4d_t reservedMat0;
