@@ -312,12 +312,12 @@ EXPORT void drawing__delete(drawing_t* d) {
 
 static mat4d_t model_view_proj(const bind_t* b) { return mat_mul(&b->vpMat, &b->reservedMat0); }
 
-/* Pixel position and depth of a model point under the bind's current mode. */
-static void to_pixel(const stub_bind_t* sb, double x, double y, double z, double out[3]) {
+/* Pixel position and depth of a model point under the bind's current mode; mvp is the bind's
+   model_view_proj, worked out once by the caller. */
+static void to_pixel(const stub_bind_t* sb, const mat4d_t* mvp, double x, double y, double z, double out[3]) {
     double ndc[3];
     if (sb->mode == MODE_VIEW) {
-        mat4d_t mvp = model_view_proj(&sb->pub);
-        transform(&mvp, x, y, z, ndc);
+        transform(mvp, x, y, z, ndc);
     } else {
         transform(&sb->pub.pixelProj, x, y, z, ndc);
     }
@@ -326,8 +326,7 @@ static void to_pixel(const stub_bind_t* sb, double x, double y, double z, double
     out[2] = ndc[2];
     if (sb->mode == MODE_NO_ROTATION_PIXEL) {
         /* pixel offsets from where the model origin lands */
-        mat4d_t mvp = model_view_proj(&sb->pub);
-        transform(&mvp, 0, 0, 0, ndc);
+        transform(mvp, 0, 0, 0, ndc);
         out[0] += (ndc[0] + 1) / 2 * sb->pub.width;
         out[1] += (1 - ndc[1]) / 2 * sb->pub.height;
     }
@@ -341,10 +340,11 @@ EXPORT void drawing__display(drawing_t* d, bind_t* bind) {
     frame_t* fr = sb->frame;
     if (!fr) return;
     int stride = 3 + ((d->stamp & 1) ? 3 : 0) + ((d->stamp & 2) ? 3 : 0) + ((d->stamp & 4) ? 1 : 0);
+    mat4d_t mvp = model_view_proj(bind);
     for (int i = 0; i + stride <= d->count; i += stride) {
         const double* v = d->buf + i + stride - 3;
         double p[3];
-        to_pixel(sb, v[0], v[1], v[2], p);
+        to_pixel(sb, &mvp, v[0], v[1], v[2], p);
         int px = (int)floor(p[0]), py = (int)floor(p[1]);
         if (px < 0 || py < 0 || px >= fr->width || py >= fr->height) continue;
         uint8_t* o = fr->pixels + ((size_t)py * fr->width + px) * 4;
@@ -379,7 +379,8 @@ EXPORT void PinDraw_Display(pin_draw_t* p, bind_t* bind, double x, double y, dou
     }
     view_state_t* v = &fr->pins[fr->pin_count++];
     double px[3];
-    to_pixel(sb, x, y, z, px);
+    mat4d_t mvp = model_view_proj(bind);
+    to_pixel(sb, &mvp, x, y, z, px);
     memset(v, 0, sizeof *v);
     memcpy(v->Buffer, p->name, sizeof v->Buffer);
     v->PivotX = px[0];
