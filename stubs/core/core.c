@@ -31,7 +31,7 @@ typedef struct {
     int picking_id;
     float sparkle_rate;
     int reservedInt;
-    mat4d_t reservedMat0, reservedMat1, reservedMat2; /* model, inverse model, model-view */
+    mat4d_t reservedMat0, reservedMat1, reservedMat2; /* model, inverse model (left unfilled here), model-view */
     float reservedBuf0[16], reservedBuf1[16], reservedBuf2[16];
     double reservedDouble0, reservedDouble1; /* model-view scale and its reciprocal */
     vec3d_t reservedVec;
@@ -175,30 +175,6 @@ static mat4d_t mat_scale_translate(double sx, double sy, double sz, double tx, d
     return m;
 }
 
-/* Gauss-Jordan inverse; a singular matrix gives the zero matrix. */
-static mat4d_t mat_inverse(const mat4d_t* src) {
-    double w[4][8];
-    for (int r = 0; r < 4; r++)
-        for (int c = 0; c < 8; c++) w[r][c] = c < 4 ? src->a[c * 4 + r] : (c - 4 == r);
-    for (int c = 0; c < 4; c++) {
-        int p = c;
-        for (int r = c + 1; r < 4; r++) if (fabs(w[r][c]) > fabs(w[p][c])) p = r;
-        if (w[p][c] == 0) return (mat4d_t){{0}};
-        for (int k = 0; k < 8; k++) { double tmp = w[c][k]; w[c][k] = w[p][k]; w[p][k] = tmp; }
-        double d = w[c][c];
-        for (int k = 0; k < 8; k++) w[c][k] /= d;
-        for (int r = 0; r < 4; r++)
-            if (r != c) {
-                double f = w[r][c];
-                for (int k = 0; k < 8; k++) w[r][k] -= f * w[c][k];
-            }
-    }
-    mat4d_t m;
-    for (int r = 0; r < 4; r++)
-        for (int c = 0; c < 4; c++) m.a[c * 4 + r] = w[r][c + 4];
-    return m;
-}
-
 static void transform(const mat4d_t* m, double x, double y, double z, double out[3]) {
     double v[4];
     for (int r = 0; r < 4; r++) v[r] = m->a[r] * x + m->a[4 + r] * y + m->a[8 + r] * z + m->a[12 + r];
@@ -217,6 +193,7 @@ static pthread_once_t torch_once = PTHREAD_ONCE_INIT;
 static __thread void* disp_context;
 static int64_t resident_drawings;
 static int suppress_default_logo;
+#define SUPPRESS_DEFAULT_LOGO 21 /* AuthFeature.SuppressDefaultLogo */
 static uint8_t* font_bytes;
 static char* font_file;
 
@@ -255,9 +232,11 @@ EXPORT void disp__set_font_file(const char* path) {
 }
 
 EXPORT int disp__get_enable_suppress_default_logo(void) { return suppress_default_logo; }
+EXPORT int locker__is_logged_in(int feature);
+/* The flag stays off unless the locker grants SuppressDefaultLogo. */
 EXPORT int disp__set_enable_suppress_default_logo(int b) {
     int old = suppress_default_logo;
-    suppress_default_logo = b;
+    suppress_default_logo = b && locker__is_logged_in(SUPPRESS_DEFAULT_LOGO);
     return old;
 }
 
@@ -516,21 +495,21 @@ static void make_frame(engine_t* e, int w, int h, frame_func_t cb, void* ctx) {
     bind_t* b = &sb->pub;
     b->view = *v;
     b->scaleProj = e->pub.t;
-    b->pixelProj = pixel_proj(w, h);
+    int panel = w == e->width && h == e->height; /* a panel frame, not a snapshot at another size */
+    b->pixelProj = panel ? e->pub.PIXEL_PROJ : pixel_proj(w, h);
     b->projMat = mat_mul(&e->pub.t, &fit);
     b->vpMat = mat_mul(&b->projMat, v);
     b->width = w;
     b->height = h;
     b->rgb = (vec3f_t){1, 1, 1};
     b->reservedMat0 = e->pub.MODEL;
-    b->reservedMat1 = mat_inverse(&e->pub.MODEL);
     b->reservedMat2 = mat_mul(v, &e->pub.MODEL);
     const double* mv = b->reservedMat2.a;
     b->reservedDouble0 = sqrt(mv[0] * mv[0] + mv[1] * mv[1] + mv[2] * mv[2]);
     b->reservedDouble1 = b->reservedDouble0 > 0 ? 1 / b->reservedDouble0 : 0;
     b->pixel_width_on_model = w > 0 && b->projMat.a[0] != 0 ? 2 / (fabs(b->projMat.a[0]) * w * b->reservedDouble0) : 0;
     sb->point_size.value = sb->line_width.value = 1;
-    if (w > 0) e->view_units_per_pixel = 2 / (sx * w);
+    if (panel && w > 0) e->view_units_per_pixel = 2 / (sx * w);
 
     size_t size = (size_t)w * h * 4;
     if (e->cache_size != size || !e->cache) {
@@ -650,7 +629,7 @@ EXPORT void disp_engine__mouse_wheel_move(disp_engine2_t* p, int dx, int dy) {
 
 static int key_index(engine_t* e, const char* key) {
     for (int i = 0; i < e->key_count; i++)
-        if (strcmp(e->keys[i], key) == 0) return i;
+        if (strncmp(e->keys[i], key, sizeof e->keys[0] - 1) == 0) return i; /* as stored: cut to 31 */
     return -1;
 }
 
@@ -776,8 +755,5 @@ EXPORT void locker__release_test_caps(void) {
     lease_steps_left = -1;
 }
 
-/* Without a licence the grid gets no finer than the reference size over the resolution cap, and
-   with no cap it is the reference size itself. */
-EXPORT double cbtr__licensed_grid_width(double reference_size_mm) {
-    return cap_resolution_ratio > 0 ? reference_size_mm / cap_resolution_ratio : reference_size_mm;
-}
+/* Without a licence the grid is the reference size, whatever the cap; the stand-in holds none. */
+EXPORT double cbtr__licensed_grid_width(double reference_size_mm) { return reference_size_mm; }
