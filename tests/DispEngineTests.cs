@@ -59,6 +59,25 @@ public class DispEngineTests
     }
 
     [Fact]
+    public unsafe void DisposeWaitsForACallMadeFromAnotherEnginesFrame()
+    {
+        using var outer = new DispEngine(RedPixelAt(0, 0));
+        var inner = new DispEngine(RedPixelAt(0, 0));
+        var dispose = new Thread(() => inner.Dispose());
+        var disposedMidCall = true;
+        inner.FrameReady += (p, w, h, pins) =>
+        {
+            dispose.Start();
+            disposedMidCall = dispose.Join(200);
+        };
+        outer.FrameReady += (p, w, h, pins) => inner.Start(4, 4);
+        outer.Start(4, 4);
+        dispose.Join();
+        Assert.False(disposedMidCall);
+        Assert.True(inner.IsDisposed);
+    }
+
+    [Fact]
     public void SnapshotsWriteBmpsOfThePanelOrGivenSize()
     {
         var file = Path.GetTempFileName();

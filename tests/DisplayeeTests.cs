@@ -196,14 +196,14 @@ public class MeshDrawingTests
         Assert.Equal(n0, Live);
     }
 
-    /// <summary>At roundCos 0.05 every edge of the closed tetrahedron is smooth (cos² ≥ 0.0096).</summary>
+    /// <summary>At roundCos -0.6 every edge of the closed tetrahedron is smooth (signed cos² ≥ -0.337 > -0.36).</summary>
     [Theory]
     [InlineData(-1, 1)]
     [InlineData(3, 2)]
     public void SmoothOutlineIsMadeForCreasesAndSeamsOnlyAndRoundCosRedoesIt(int skip, int drawings)
     {
         using var mesh = TopoTests.Tetra(skip: skip);
-        using var d = new TopoStl3HfrSmoothDisplayee(mesh, 0.05);
+        using var d = new TopoStl3HfrSmoothDisplayee(mesh, -0.6);
         var n0 = Resident();
         Frames.Snapshot(d);
         Assert.Equal(n0 + drawings, Live);

@@ -184,12 +184,12 @@ namespace Conversions
         }
         internal static void RunStressTest()
         {
-            var taskScheduler=new DispTaskScheduler();
+            using var taskScheduler=new DispTaskScheduler();
             var taskFactory=new TaskFactory(taskScheduler);
             {
                 // All 100 tasks print the same thread id, because every one runs on the single
-                // loop thread.
-                Enumerable.Range(0,100).Select(a=>taskFactory.StartNew((n)=>{Console.WriteLine($"{StringResources.GetString241()}{System.Threading.Thread.CurrentThread.ManagedThreadId}{StringResources.GetString242()}{n}{StringResources.GetString243()}");System.Threading.Thread.Sleep(1);Console.WriteLine($"{StringResources.GetString241()}{System.Threading.Thread.CurrentThread.ManagedThreadId}{StringResources.GetString242()}{n}{StringResources.GetString244()}");},a)).ToArray();
+                // loop thread. They finish before the scheduler is disposed.
+                Task.WaitAll(Enumerable.Range(0,100).Select(a=>taskFactory.StartNew((n)=>{Console.WriteLine($"{StringResources.GetString241()}{System.Threading.Thread.CurrentThread.ManagedThreadId}{StringResources.GetString242()}{n}{StringResources.GetString243()}");System.Threading.Thread.Sleep(1);Console.WriteLine($"{StringResources.GetString241()}{System.Threading.Thread.CurrentThread.ManagedThreadId}{StringResources.GetString242()}{n}{StringResources.GetString244()}");},a)).ToArray());
             }
         }
     }

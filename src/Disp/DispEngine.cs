@@ -32,7 +32,7 @@ namespace Hi.Disp {
 		static DispTaskScheduler DispThread { get; set; } = null;
 		
 		[ThreadStatic] static bool isSnapshotFrame = false;
-		[ThreadStatic] static int lockCount = 0;
+		readonly ThreadLocal<int> lockCount = new();
 
 		[DllImport(CoreDll, EntryPoint = "init_disp")]
 		static extern int init_disp(out double proj_depth);
@@ -1129,16 +1129,16 @@ namespace Hi.Disp {
 
 		/// <summary>
 		/// Returns false once disposed; otherwise holds the dispose read lock so Dispose cannot
-		/// free the native engine mid-call. lockCount is per thread, so nested calls on the same
-		/// thread only bump the count and take the lock once.
+		/// free the native engine mid-call. lockCount is per engine and per thread, so nested calls
+		/// on the same engine and thread only bump the count and take the lock once.
 		/// </summary>
 		bool TryEnterInUseRegion() {
 			if (IsDisposed) return false;
 
 			// Nested entry on a thread that already holds the lock, including from native
 			// callbacks, must not call EnterReadLock again.
-			if (lockCount > 0) {
-				lockCount++;
+			if (lockCount.Value > 0) {
+				lockCount.Value++;
 				return true;
 			}
 
@@ -1151,7 +1151,7 @@ namespace Hi.Disp {
 				return false;
 			}
 
-			lockCount = 1;
+			lockCount.Value = 1;
 			return true;
 		}
 
@@ -1160,17 +1160,17 @@ namespace Hi.Disp {
 		/// successful TryEnterInUseRegion must be paired with exactly one call here.
 		/// </summary>
 		void ExitInUseRegion() {
-			if (--lockCount == 0)
+			if (--lockCount.Value == 0)
 				disposeLock.ExitReadLock();
 		}
 
 		/// <summary>
 		/// Native callbacks run inside a native call that already holds the read lock on this
-		/// thread, so they only raise the per-thread count instead of taking the lock again.
+		/// thread, so they only raise this engine's per-thread count instead of taking the lock again.
 		/// </summary>
-		internal static void EnterInUseRegionInThreadContext() => lockCount++;
+		internal void EnterInUseRegionInThreadContext() => lockCount.Value++;
 
-		internal static void ExitInUseRegionInThreadContext() => lockCount--;
+		internal void ExitInUseRegionInThreadContext() => lockCount.Value--;
 
 		#endregion
 

@@ -58,8 +58,9 @@ namespace Hi.Disp
             }
             else
             {
-                dispEngineConfig=new DispEngineConfig(currentDisplayee);
-                DispFrameUtil.KeyToDispEngineConfigDictionary[key]=dispEngineConfig;
+                // A config stored meanwhile by another call wins, and takes this displayee.
+                dispEngineConfig=DispFrameUtil.KeyToDispEngineConfigDictionary.GetOrAdd(key,new DispEngineConfig(currentDisplayee));
+                dispEngineConfig.Displayee=currentDisplayee;
             }
 
             // The callback runs on every call, changed or not, and it may be unset.

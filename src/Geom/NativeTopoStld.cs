@@ -171,7 +171,7 @@ namespace Hi.Geom
         [System.Runtime.InteropServices.DllImport("core.dll", EntryPoint = "NativeTopoStl_GetTris")]
         static extern void NativeGetTris(nint topoStl, byte[] dst);
 
-        public void ExpandToBox3d(Box3d dst)
+        public void ExpandToBox3d(ref box3d_t dst)
         {
             lock (syncRoot)
             {
@@ -180,14 +180,14 @@ namespace Hi.Geom
                     return;
                 }
 
-                Hi.Native.box3d b3d = new Hi.Native.box3d();
+                box3d_t b3d = box3d_t.ReversedPoleBox;
                 NativeExpandToBox3d(ptr, ref b3d);
-                b3d.ExpandToBox3d(dst);
+                b3d.ExpandToBox3d(ref dst);
             }
         }
 
         [System.Runtime.InteropServices.DllImport("core.dll", EntryPoint = "NativeTopoStl__ExpandToBox3d")]
-        static extern void NativeExpandToBox3d(nint topoStl, ref Hi.Native.box3d box);
+        static extern void NativeExpandToBox3d(nint topoStl, ref box3d_t box);
 
         [System.Runtime.InteropServices.DllImport("core.dll", EntryPoint = "NativeTopoStl__Render")]
         unsafe static extern void NativeRender(nint topoStl, Hi.Native.bind_t* bind);

@@ -110,14 +110,14 @@ namespace Hi.Geom
             Hi.Disp.DispUtil.Display(ptr, bind);
         }
 
-        public void ExpandToBox3d(Box3d dst)
+        public void ExpandToBox3d(ref box3d_t dst)
         {
-            Hi.Native.box3d b3d = new Hi.Native.box3d();
+            box3d_t b3d = box3d_t.ReversedPoleBox;
             NativeExpandToBox3d(ptr, ref b3d);
-            b3d.ExpandToBox3d(dst);
+            b3d.ExpandToBox3d(ref dst);
         }
 
         [System.Runtime.InteropServices.DllImport("core.dll", EntryPoint = "topo_stl3__ExpandToBox3d")]
-        static extern void NativeExpandToBox3d(nint topoStl3, ref Hi.Native.box3d box);
+        static extern void NativeExpandToBox3d(nint topoStl3, ref box3d_t box);
     }
 }

@@ -15,7 +15,7 @@ public class TopoStl3HfrSmoothDisplayee : IDisplayee, IExpandToBox3d, IDisposabl
 {
     /// <summary>
     /// Corners blend neighbour normals whose cosine with the face exceeds 0.8, an angle under about
-    /// 36.9 degrees. Edges compare against the square, 0.64.
+    /// 36.9 degrees. Edges compare against the square, 0.64, which keeps the sign of the cosine.
     /// </summary>
     public const double DefaultRoundCos = 0.8;
     public const double DefaultRoundCosSquare = DefaultRoundCos * DefaultRoundCos;
@@ -25,7 +25,7 @@ public class TopoStl3HfrSmoothDisplayee : IDisplayee, IExpandToBox3d, IDisposabl
     {
         Source = source;
         this.roundCos = roundCos;
-        roundCosSquare = roundCos * roundCos;
+        roundCosSquare = roundCos * Math.Abs(roundCos);
     }
     public TopoStl3Hfr Source { get; }
     public double RoundCos
@@ -35,16 +35,16 @@ public class TopoStl3HfrSmoothDisplayee : IDisplayee, IExpandToBox3d, IDisposabl
         {
             // Cached drawings and vertex normals depend on the threshold, so they are all dropped.
             roundCos = value;
-            roundCosSquare = value * value;
+            roundCosSquare = value * Math.Abs(value);
             ClearCache();
         }
     }
     #region Cache
     private Dictionary<TopoLine3Hfr, double>? lineCosSquareCache;
     /// <summary>
-    /// Squared cosine between the two faces at an edge, (a·b)² / (|a|²|b|²), which needs no square
+    /// Squared cosine between the two faces at an edge, (a·b)|a·b| / (|a|²|b|²), which needs no square
     /// root. Normals (0,0,1) and (0,1,1) give 1 / 2 = 0.5, below 0.64, so that edge is drawn.
-    /// Because the value is squared, opposite normals give 1 the same as parallel ones.
+    /// The value keeps the sign of a·b, so opposite normals give -1 and a fold back is drawn.
     /// </summary>
     private double GetLineCosSquare(TopoLine3Hfr c)
     {
@@ -60,7 +60,7 @@ public class TopoStl3HfrSmoothDisplayee : IDisplayee, IExpandToBox3d, IDisposabl
             var economicDividend = a.Dot(b);
             var economicDivisor = a.Dot(a) * b.Dot(b);
             // A zero-length normal also yields NaN rather than dividing by zero.
-            r = economicDivisor > 0 ? economicDividend * economicDividend / economicDivisor : double.NaN;
+            r = economicDivisor > 0 ? economicDividend * Math.Abs(economicDividend) / economicDivisor : double.NaN;
         }
         lineCosSquareCache[c] = r;
         // Stored for both directions, so the reverse line finds it without recomputing.
