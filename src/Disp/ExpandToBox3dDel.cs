@@ -1,4 +1,3 @@
-using Hi.Common;
 using Hi.Geom;
 
 namespace Hi.Disp
@@ -8,4 +7,4 @@ namespace Hi.Disp
     /// </summary>
     public delegate void ExpandToBox3dDel(ref box3d_t dst);
 
-};
+}
