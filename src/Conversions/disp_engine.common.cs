@@ -24,7 +24,7 @@ namespace Conversions
     /// read through this layout.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    internal unsafe struct DispEngine2
+    internal unsafe struct disp_engine_t
     {
         /// <summary>
         /// nint and void* are pointer-sized, so every later offset differs between 32-bit and
@@ -50,8 +50,8 @@ namespace Conversions
 
         internal Hi.Geom.mat4d_t IsometricView;
 
-        internal BackgroundRgba br;
-        internal Hi.Geom.mat4d_t t;
+        internal BackgroundRgba Background;
+        internal Hi.Geom.mat4d_t ScaleProj;
         internal Hi.Geom.mat4d_t PIXEL_PROJ;
         internal Hi.Geom.mat4d_t MODEL;
 
@@ -61,7 +61,7 @@ namespace Conversions
         /// native code keeps it.
         /// </summary>
         [DllImport("core.dll", EntryPoint = "disp_engine__new")]
-        internal static extern unsafe DispEngine2* CreateEngine(
+        internal static extern unsafe disp_engine_t* CreateEngine(
             BindCallback f,
 
             void* ctx_for_f = default,
@@ -76,11 +76,11 @@ namespace Conversions
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__delete")]
-        internal static extern unsafe void DeleteEngine(DispEngine2* disp_engine_p);
+        internal static extern unsafe void DeleteEngine(disp_engine_t* disp_engine_p);
 
         [DllImport("core.dll", EntryPoint = "disp_engine__snapshot")]
         internal static extern unsafe void Snapshot(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             SnapshotCallback do_redraw,
             void* ctx
@@ -89,7 +89,7 @@ namespace Conversions
         [DllImport("core.dll", EntryPoint = "disp_engine__snapshot_with_panel_size")]
         internal static extern unsafe void SnapshotWithPanelSize(
 
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             SnapshotCallback do_redraw,
             void* ctx,
@@ -100,7 +100,7 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__start")]
         internal static extern unsafe void Start(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             int panel_size_width,
             int panel_size_height
@@ -108,7 +108,7 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__terminate")]
         internal static extern unsafe void Terminate(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Conversions
         /// </summary>
         [DllImport("core.dll", EntryPoint = "disp_engine__enable_anime")]
         internal static extern unsafe void EnableAnime(
-            DispEngine2* disp_engine_p, int b
+            disp_engine_t* disp_engine_p, int b
         );
 
         /// <summary>
@@ -124,11 +124,11 @@ namespace Conversions
         /// copied at the call.
         /// </summary>
         [DllImport("core.dll", EntryPoint = "disp_engine__get_view")]
-        internal static extern unsafe Hi.Geom.mat4d_t* GetView(DispEngine2* disp_engine_p);
+        internal static extern unsafe Hi.Geom.mat4d_t* GetView(disp_engine_t* disp_engine_p);
 
         [DllImport("core.dll", EntryPoint = "disp_engine__translate_view")]
         internal static extern unsafe void TranslateView(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             double aspect_ratio_of_panel,
             double y_of_panel_coord
@@ -136,51 +136,51 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__rotate_view")]
         internal static extern unsafe void RotateView(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             double theta_0, double theta_1
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__rotate_view_without_height_adjustment")]
         internal static extern unsafe void RotateViewWithoutHeightAdjustment(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             double theta_0, double theta_1
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_view_to_home_view")]
         internal static extern unsafe void SetViewToHomeView(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_view_to_front_view")]
         internal static extern unsafe void SetViewToFrontView(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_view_to_side_view")]
         internal static extern unsafe void SetViewToSideView(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_view_to_top_view")]
         internal static extern unsafe void SetViewToTopView(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_view_to_isometric_view")]
         internal static extern unsafe void SetViewToIsometricView(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__show")]
-        internal static extern unsafe void Show(DispEngine2* disp_engine_p);
+        internal static extern unsafe void Show(disp_engine_t* disp_engine_p);
 
         [DllImport("core.dll", EntryPoint = "disp_engine__hide")]
-        internal static extern unsafe void Hide(DispEngine2* disp_engine_p);
+        internal static extern unsafe void Hide(disp_engine_t* disp_engine_p);
 
         [DllImport("core.dll", EntryPoint = "disp_engine__resize")]
         internal static extern unsafe void Resize(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             int panel_size_width,
             int panel_size_height
         );
@@ -191,7 +191,7 @@ namespace Conversions
         /// </summary>
         [DllImport("core.dll", EntryPoint = "disp_engine__key_press")]
         internal static extern unsafe void KeyPress(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             [MarshalAs(UnmanagedType.LPStr)] string key
         );
 
@@ -202,7 +202,7 @@ namespace Conversions
         [DllImport("core.dll", EntryPoint = "disp_engine__transform_view_by_key_pressing")]
         internal static extern unsafe void TransformViewByKeyPressing(
 
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             [MarshalAs(UnmanagedType.LPStr)] string key,
 
             ref Hi.Native.key_table__transform_view_by_key_pressing_t key_table__transform_view_by_key_pressing
@@ -210,36 +210,36 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__key_release")]
         internal static extern unsafe void KeyRelease(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             [MarshalAs(UnmanagedType.LPStr)] string key
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__mouse_press")]
         internal static extern unsafe void MousePress(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             long mods
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__mouse_release")]
         internal static extern unsafe void MouseRelease(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             long mods
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__mouse_move")]
         internal static extern unsafe void MouseMove(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             int x, int y
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__mouse_leave")]
         internal static extern unsafe void MouseLeave(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__transform_view_by_mouse_drag")]
         internal static extern unsafe void TransformViewByMouseDrag(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             int dx,
             int dy,
@@ -249,7 +249,7 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__mouse_wheel_move")]
         internal static extern unsafe void MouseWheelMove(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             int dx,
             int dy
@@ -258,7 +258,7 @@ namespace Conversions
         [DllImport("core.dll", EntryPoint = "disp_engine__transform_view_by_mouse_wheel_moving")]
         internal static extern unsafe void TransformViewByMouseWheelMoving(
 
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             int dx,
             int dy,
             double scale_factor
@@ -266,14 +266,14 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_routine_period")]
         internal static extern unsafe void SetRoutinePeriod(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
 
             long routine_period_ms
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__get_routine_period")]
         internal static extern unsafe long GetRoutinePeriod(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         /// <summary>
@@ -289,24 +289,24 @@ namespace Conversions
 
         [DllImport("core.dll", EntryPoint = "disp_engine__clear_cache")]
         internal static extern unsafe void ClearCache(
-            DispEngine2* disp_engine_p
+            disp_engine_t* disp_engine_p
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_idle_backoff_heartbeat_ms")]
         internal static extern unsafe void SetIdleBackoffHeartbeatMs(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             int heartbeat_ms
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__set_suppress_hover_pick_while_dragging")]
         internal static extern unsafe void SetSuppressHoverPickWhileDragging(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             int b
         );
 
         [DllImport("core.dll", EntryPoint = "disp_engine__use_pixel_projection")]
         internal static extern unsafe void UsePixelProjection(
-            DispEngine2* disp_engine_p,
+            disp_engine_t* disp_engine_p,
             int b
         );
     };
@@ -384,7 +384,7 @@ namespace Conversions
     }
 
     /// <summary>
-    /// This is four floats, 16 bytes, embedded by value in DispEngine2 ahead of the view matrices.
+    /// This is four floats, 16 bytes, embedded by value in disp_engine_t ahead of the view matrices.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct ViewOffset
@@ -396,7 +396,7 @@ namespace Conversions
     }
 
     /// <summary>
-    /// Background colour and opacity, four floats embedded by value in DispEngine2 after the view
+    /// Background colour and opacity, four floats embedded by value in disp_engine_t after the view
     /// presets.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]

@@ -17,10 +17,10 @@ namespace Hi.Disp {
 		public const string CoreDll = "core.dll";
 		static bool IsInitialized { get; set; } = false;
 		public static bool EnableSuppressDefaultLogo {
-			get => DispEngine2.GetEnableSuppressDefaultLogo()!=0;
+			get => disp_engine_t.GetEnableSuppressDefaultLogo()!=0;
 			set {
 				if (License.IsLoggedIn(AuthFeature.SuppressDefaultLogo))
-					DispEngine2.SetEnableSuppressDefaultLogo(value ? 1 : 0);
+					disp_engine_t.SetEnableSuppressDefaultLogo(value ? 1 : 0);
 				else
 					throw new InvalidOperationException($"Set {nameof(AuthFeature.SuppressDefaultLogo)} feature in License.cs and the license server.");
 			}
@@ -114,7 +114,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.ClearCache(this_);
+				disp_engine_t.ClearCache(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -318,7 +318,7 @@ namespace Hi.Disp {
 
 
 		#region member
-		internal DispEngine2* this_;
+		internal disp_engine_t* this_;
 
 		public IDisplayee Displayee { get; set; }
 
@@ -337,7 +337,7 @@ namespace Hi.Disp {
 
 				vec3d_t bgColor;
 				try {
-					bgColor = new vec3d_t(this_->br.r, this_->br.g, this_->br.b);
+					bgColor = new vec3d_t(this_->Background.r, this_->Background.g, this_->Background.b);
 				}
 				finally {
 					ExitInUseRegion();
@@ -350,9 +350,9 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->br.r = (float)value.x;
-					this_->br.g = (float)value.y;
-					this_->br.b = (float)value.z;
+					this_->Background.r = (float)value.x;
+					this_->Background.g = (float)value.y;
+					this_->Background.b = (float)value.z;
 				}
 				finally {
 					ExitInUseRegion();
@@ -365,7 +365,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return default;
 
 				try {
-					return this_->br.a;
+					return this_->Background.a;
 				}
 				finally {
 					ExitInUseRegion();
@@ -376,7 +376,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->br.a = (float)value;
+					this_->Background.a = (float)value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -389,7 +389,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return new mat4d_t();
 
 				try {
-					return this_->t;
+					return this_->ScaleProj;
 				}
 				finally {
 					ExitInUseRegion();
@@ -400,7 +400,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					this_->t = value;
+					this_->ScaleProj = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -437,7 +437,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return new mat4d_t();
 
 				try {
-					return *DispEngine2.GetView(this_);
+					return *disp_engine_t.GetView(this_);
 				}
 				finally {
 					ExitInUseRegion();
@@ -448,7 +448,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					*DispEngine2.GetView(this_) = value;
+					*disp_engine_t.GetView(this_) = value;
 				}
 				finally {
 					ExitInUseRegion();
@@ -487,7 +487,7 @@ namespace Hi.Disp {
 				try {
 					// The native period is in milliseconds. Convert.ToInt32 throws if the value
 					// does not fit in an int.
-					return new TimeSpan(0, 0, 0, 0, Convert.ToInt32(DispEngine2.GetRoutinePeriod(this_)));
+					return new TimeSpan(0, 0, 0, 0, Convert.ToInt32(disp_engine_t.GetRoutinePeriod(this_)));
 				}
 				finally {
 					ExitInUseRegion();
@@ -498,7 +498,7 @@ namespace Hi.Disp {
 
 				try {
 					var refreshingPeriod = Convert.ToInt64(value.TotalMilliseconds);
-					DispEngine2.SetRoutinePeriod(this_, refreshingPeriod);
+					disp_engine_t.SetRoutinePeriod(this_, refreshingPeriod);
 				}
 				finally {
 					ExitInUseRegion();
@@ -511,7 +511,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					DispEngine2.SetIdleBackoffHeartbeatMs(this_, Convert.ToInt32(value.TotalMilliseconds));
+					disp_engine_t.SetIdleBackoffHeartbeatMs(this_, Convert.ToInt32(value.TotalMilliseconds));
 				}
 				finally {
 					ExitInUseRegion();
@@ -524,7 +524,7 @@ namespace Hi.Disp {
 				if (!TryEnterInUseRegion()) return;
 
 				try {
-					DispEngine2.SetSuppressHoverPickWhileDragging(this_, value ? 1 : 0);
+					disp_engine_t.SetSuppressHoverPickWhileDragging(this_, value ? 1 : 0);
 				}
 				finally {
 					ExitInUseRegion();
@@ -590,7 +590,7 @@ namespace Hi.Disp {
 			feed_bind = Feed_bind;
 			unframedbox_transform = Unframedbox_transform;
 			recved_framedata = Recved_framedata;
-			this_        = DispEngine2.CreateEngine(feed_bind, null, unframedbox_transform, null, recved_framedata, null);
+			this_        = disp_engine_t.CreateEngine(feed_bind, null, unframedbox_transform, null, recved_framedata, null);
 
 			// The key is the native engine pointer, which lets code that holds only the native
 			// handle find the managed engine.
@@ -603,7 +603,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.Start(this_, panelWidth, panelHeight);
+				disp_engine_t.Start(this_, panelWidth, panelHeight);
 			}
 			finally {
 				ExitInUseRegion();
@@ -614,7 +614,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.Terminate(this_);
+				disp_engine_t.Terminate(this_);
 			} finally {
 				ExitInUseRegion();
 			}
@@ -624,7 +624,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.UsePixelProjection(this_, con ? 1 : 0);
+				disp_engine_t.UsePixelProjection(this_, con ? 1 : 0);
 			}
 			finally {
 				ExitInUseRegion();
@@ -635,7 +635,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.TranslateView(this_, delta_x, delta_y);
+				disp_engine_t.TranslateView(this_, delta_x, delta_y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -646,7 +646,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.RotateView(this_, delta_x, delta_y);
+				disp_engine_t.RotateView(this_, delta_x, delta_y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -677,7 +677,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.RotateViewWithoutHeightAdjustment(this_, delta_x, delta_y);
+				disp_engine_t.RotateViewWithoutHeightAdjustment(this_, delta_x, delta_y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -688,7 +688,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.SetViewToHomeView(this_);
+				disp_engine_t.SetViewToHomeView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -699,7 +699,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.SetViewToFrontView(this_);
+				disp_engine_t.SetViewToFrontView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -710,7 +710,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.SetViewToSideView(this_);
+				disp_engine_t.SetViewToSideView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -721,7 +721,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.SetViewToTopView(this_);
+				disp_engine_t.SetViewToTopView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -732,7 +732,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.SetViewToIsometricView(this_);
+				disp_engine_t.SetViewToIsometricView(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -762,9 +762,9 @@ namespace Hi.Disp {
 
 				try {
 					if (value)
-						DispEngine2.Show(this_);
+						disp_engine_t.Show(this_);
 					else
-						DispEngine2.Hide(this_);
+						disp_engine_t.Hide(this_);
 				}
 				finally {
 					ExitInUseRegion();
@@ -776,7 +776,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.Resize(this_, w, h);
+				disp_engine_t.Resize(this_, w, h);
 			}
 			finally {
 				ExitInUseRegion();
@@ -891,7 +891,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.KeyPress(this_, key);
+				disp_engine_t.KeyPress(this_, key);
 			}
 			finally {
 				ExitInUseRegion();
@@ -904,7 +904,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.KeyRelease(this_, key);
+				disp_engine_t.KeyRelease(this_, key);
 			}
 			finally {
 				ExitInUseRegion();
@@ -917,7 +917,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.MousePress(this_, button);
+				disp_engine_t.MousePress(this_, button);
 			}
 			finally {
 				ExitInUseRegion();
@@ -930,7 +930,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.MouseRelease(this_, button);
+				disp_engine_t.MouseRelease(this_, button);
 			}
 			finally {
 				ExitInUseRegion();
@@ -965,7 +965,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.TransformViewByMouseDrag(this_, x, y, ref mouse_button_table);
+				disp_engine_t.TransformViewByMouseDrag(this_, x, y, ref mouse_button_table);
 			}
 			finally {
 				ExitInUseRegion();
@@ -976,7 +976,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.MouseMove(this_, x, y);
+				disp_engine_t.MouseMove(this_, x, y);
 			}
 			finally {
 				ExitInUseRegion();
@@ -989,7 +989,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.MouseLeave(this_);
+				disp_engine_t.MouseLeave(this_);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1000,7 +1000,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.TransformViewByMouseWheelMoving(this_, deltaX, deltaY, zooming_ratio);
+				disp_engine_t.TransformViewByMouseWheelMoving(this_, deltaX, deltaY, zooming_ratio);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1011,7 +1011,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.MouseWheelMove(this_, deltaX, deltaY);
+				disp_engine_t.MouseWheelMove(this_, deltaX, deltaY);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1022,7 +1022,7 @@ namespace Hi.Disp {
 			if (!TryEnterInUseRegion()) return;
 
 			try {
-				DispEngine2.TransformViewByKeyPressing(this_, key, ref table);
+				disp_engine_t.TransformViewByKeyPressing(this_, key, ref table);
 			}
 			finally {
 				ExitInUseRegion();
@@ -1189,7 +1189,7 @@ namespace Hi.Disp {
 						// The engine is removed from the registry before deletion so that
 						// FinishDisp and other lookups never see a freed pointer.
 						allEngines.TryRemove((nint)this_, out _);
-						DispEngine2.DeleteEngine(this_);
+						disp_engine_t.DeleteEngine(this_);
 						this_ = null;
 					}
 				} finally {
@@ -1219,7 +1219,7 @@ namespace Hi.Disp {
 			var prev = isSnapshotFrame;
 			try {
 				isSnapshotFrame = true;
-				DispEngine2.Snapshot(this_, cb, userData);
+				disp_engine_t.Snapshot(this_, cb, userData);
 			}
 			finally {
 				isSnapshotFrame = prev;
@@ -1246,7 +1246,7 @@ namespace Hi.Disp {
 			var prev = isSnapshotFrame;
 			try {
 				isSnapshotFrame = true;
-				DispEngine2.SnapshotWithPanelSize(this_, cb, userData, panelWidth, panelHeight);
+				disp_engine_t.SnapshotWithPanelSize(this_, cb, userData, panelWidth, panelHeight);
 			}
 			finally {
 				isSnapshotFrame = prev;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for core.dll, the product's native display engine, renderer and licence locker, which
  * is not part of this repository. It is not the real engine: it draws each vertex as one pixel of
- * the bind's colour into a BGRA buffer, keeps the engine state that Conversions.DispEngine2 reads,
+ * the bind's colour into a BGRA buffer, keeps the engine state that Conversions.disp_engine_t reads,
  * and its licence locker refuses everything. Built by src/Hi.csproj with gcc into core.dll.so.
  */
 #include <math.h>
@@ -56,9 +56,9 @@ typedef struct {
     panel_state_t PanelState;
     view_offset_t Offset;
     mat4d_t HomeView, FrontView, SideView, TopView, IsometricView;
-    background_rgba_t br;
-    mat4d_t t, PIXEL_PROJ, MODEL;
-} disp_engine2_t;
+    background_rgba_t Background;
+    mat4d_t ScaleProj, PIXEL_PROJ, MODEL;
+} disp_engine_t;
 
 typedef struct {
     uint8_t Buffer[64];
@@ -121,7 +121,7 @@ typedef struct {
 } stub_bind_t;
 
 typedef struct {
-    disp_engine2_t pub;
+    disp_engine_t pub;
     bind_func_t f;
     void* ctx_f;
     box_func_t g;
@@ -435,14 +435,14 @@ EXPORT int bind__getMvpBoxRelation(bind_t* b, const vec3d_t* c, double r) {
 
 /* ---- engine ---- */
 
-static engine_t* engine_of(disp_engine2_t* p) { return (engine_t*)p; }
+static engine_t* engine_of(disp_engine_t* p) { return (engine_t*)p; }
 
-EXPORT disp_engine2_t* disp_engine__new(bind_func_t f, void* ctx_f, box_func_t g, void* ctx_g, frame_func_t h, void* ctx_h) {
+EXPORT disp_engine_t* disp_engine__new(bind_func_t f, void* ctx_f, box_func_t g, void* ctx_g, frame_func_t h, void* ctx_h) {
     engine_t* e = calloc(1, sizeof *e);
     e->f = f; e->ctx_f = ctx_f;
     e->g = g; e->ctx_g = ctx_g;
     e->h = h; e->ctx_h = ctx_h;
-    disp_engine2_t* d = &e->pub;
+    disp_engine_t* d = &e->pub;
     d->TopView = mat_identity();
     d->FrontView = mat_rot(1, 0, 0, -M_PI / 2);
     mat4d_t z90 = mat_rot(0, 0, 1, -M_PI / 2);
@@ -452,8 +452,8 @@ EXPORT disp_engine2_t* disp_engine__new(bind_func_t f, void* ctx_f, box_func_t g
     /* home: a three-quarter view from the front right, above */
     mat4d_t z30 = mat_rot(0, 0, 1, -M_PI / 6), x60 = mat_rot(1, 0, 0, -M_PI / 3);
     d->HomeView = mat_mul(&x60, &z30);
-    d->br = (background_rgba_t){0, 0, 0, 1};
-    d->t = mat_identity();
+    d->Background = (background_rgba_t){0, 0, 0, 1};
+    d->ScaleProj = mat_identity();
     d->PIXEL_PROJ = pixel_proj(0, 0);
     d->MODEL = mat_identity();
     e->view = d->HomeView;
@@ -462,13 +462,13 @@ EXPORT disp_engine2_t* disp_engine__new(bind_func_t f, void* ctx_f, box_func_t g
     return d;
 }
 
-EXPORT void disp_engine__delete(disp_engine2_t* p) {
+EXPORT void disp_engine__delete(disp_engine_t* p) {
     engine_t* e = engine_of(p);
     free(e->cache);
     free(e);
 }
 
-EXPORT mat4d_t* disp_engine__get_view(disp_engine2_t* p) { return &engine_of(p)->view; }
+EXPORT mat4d_t* disp_engine__get_view(disp_engine_t* p) { return &engine_of(p)->view; }
 
 /* Draws one w x h frame of the displayee and hands it to cb. */
 static void make_frame(engine_t* e, int w, int h, frame_func_t cb, void* ctx) {
@@ -494,10 +494,10 @@ static void make_frame(engine_t* e, int w, int h, frame_func_t cb, void* ctx) {
     stub_bind_t* sb = calloc(1, sizeof *sb);
     bind_t* b = &sb->pub;
     b->view = *v;
-    b->scaleProj = e->pub.t;
+    b->scaleProj = e->pub.ScaleProj;
     int panel = w == e->width && h == e->height; /* a panel frame, not a snapshot at another size */
     b->pixelProj = panel ? e->pub.PIXEL_PROJ : pixel_proj(w, h);
-    b->projMat = mat_mul(&e->pub.t, &fit);
+    b->projMat = mat_mul(&e->pub.ScaleProj, &fit);
     b->vpMat = mat_mul(&b->projMat, v);
     b->width = w;
     b->height = h;
@@ -517,7 +517,7 @@ static void make_frame(engine_t* e, int w, int h, frame_func_t cb, void* ctx) {
         e->cache = malloc(size ? size : 1);
         e->cache_size = size;
     }
-    background_rgba_t bg = e->pub.br;
+    background_rgba_t bg = e->pub.Background;
     for (size_t i = 0; i < size; i += 4) {
         e->cache[i] = channel(bg.b);
         e->cache[i + 1] = channel(bg.g);
@@ -535,7 +535,7 @@ static void make_frame(engine_t* e, int w, int h, frame_func_t cb, void* ctx) {
     free(sb);
 }
 
-EXPORT void disp_engine__start(disp_engine2_t* p, int w, int h) {
+EXPORT void disp_engine__start(disp_engine_t* p, int w, int h) {
     engine_t* e = engine_of(p);
     e->terminated = 0;
     e->width = w;
@@ -544,9 +544,9 @@ EXPORT void disp_engine__start(disp_engine2_t* p, int w, int h) {
     make_frame(e, w, h, e->h, e->ctx_h);
 }
 
-EXPORT void disp_engine__terminate(disp_engine2_t* p) { engine_of(p)->terminated = 1; }
+EXPORT void disp_engine__terminate(disp_engine_t* p) { engine_of(p)->terminated = 1; }
 
-EXPORT void disp_engine__resize(disp_engine2_t* p, int w, int h) {
+EXPORT void disp_engine__resize(disp_engine_t* p, int w, int h) {
     engine_t* e = engine_of(p);
     e->width = w;
     e->height = h;
@@ -554,48 +554,48 @@ EXPORT void disp_engine__resize(disp_engine2_t* p, int w, int h) {
     if (!e->terminated) make_frame(e, w, h, e->h, e->ctx_h);
 }
 
-EXPORT void disp_engine__snapshot(disp_engine2_t* p, frame_func_t cb, void* ctx) {
+EXPORT void disp_engine__snapshot(disp_engine_t* p, frame_func_t cb, void* ctx) {
     engine_t* e = engine_of(p);
     make_frame(e, e->width, e->height, cb, ctx);
 }
 
-EXPORT void disp_engine__snapshot_with_panel_size(disp_engine2_t* p, frame_func_t cb, void* ctx, int w, int h) {
+EXPORT void disp_engine__snapshot_with_panel_size(disp_engine_t* p, frame_func_t cb, void* ctx, int w, int h) {
     make_frame(engine_of(p), w, h, cb, ctx);
 }
 
-EXPORT void disp_engine__show(disp_engine2_t* p) { p->PanelState.is_visible = 1; }
-EXPORT void disp_engine__hide(disp_engine2_t* p) { p->PanelState.is_visible = 0; }
+EXPORT void disp_engine__show(disp_engine_t* p) { p->PanelState.is_visible = 1; }
+EXPORT void disp_engine__hide(disp_engine_t* p) { p->PanelState.is_visible = 0; }
 
-EXPORT void disp_engine__clear_cache(disp_engine2_t* p) {
+EXPORT void disp_engine__clear_cache(disp_engine_t* p) {
     engine_t* e = engine_of(p);
     free(e->cache);
     e->cache = NULL;
     e->cache_size = 0;
 }
 
-EXPORT void disp_engine__set_routine_period(disp_engine2_t* p, int64_t ms) { engine_of(p)->routine_period_ms = ms; }
-EXPORT int64_t disp_engine__get_routine_period(disp_engine2_t* p) { return engine_of(p)->routine_period_ms; }
-EXPORT void disp_engine__set_idle_backoff_heartbeat_ms(disp_engine2_t* p, int ms) { engine_of(p)->idle_backoff_heartbeat_ms = ms; }
-EXPORT void disp_engine__set_suppress_hover_pick_while_dragging(disp_engine2_t* p, int b) { engine_of(p)->suppress_hover_pick_while_dragging = b; }
+EXPORT void disp_engine__set_routine_period(disp_engine_t* p, int64_t ms) { engine_of(p)->routine_period_ms = ms; }
+EXPORT int64_t disp_engine__get_routine_period(disp_engine_t* p) { return engine_of(p)->routine_period_ms; }
+EXPORT void disp_engine__set_idle_backoff_heartbeat_ms(disp_engine_t* p, int ms) { engine_of(p)->idle_backoff_heartbeat_ms = ms; }
+EXPORT void disp_engine__set_suppress_hover_pick_while_dragging(disp_engine_t* p, int b) { engine_of(p)->suppress_hover_pick_while_dragging = b; }
 
 /* ---- views ---- */
 
-static void set_view(disp_engine2_t* p, const mat4d_t* m) { engine_of(p)->view = *m; }
-EXPORT void disp_engine__set_view_to_home_view(disp_engine2_t* p) { set_view(p, &p->HomeView); }
-EXPORT void disp_engine__set_view_to_front_view(disp_engine2_t* p) { set_view(p, &p->FrontView); }
-EXPORT void disp_engine__set_view_to_side_view(disp_engine2_t* p) { set_view(p, &p->SideView); }
-EXPORT void disp_engine__set_view_to_top_view(disp_engine2_t* p) { set_view(p, &p->TopView); }
-EXPORT void disp_engine__set_view_to_isometric_view(disp_engine2_t* p) { set_view(p, &p->IsometricView); }
+static void set_view(disp_engine_t* p, const mat4d_t* m) { engine_of(p)->view = *m; }
+EXPORT void disp_engine__set_view_to_home_view(disp_engine_t* p) { set_view(p, &p->HomeView); }
+EXPORT void disp_engine__set_view_to_front_view(disp_engine_t* p) { set_view(p, &p->FrontView); }
+EXPORT void disp_engine__set_view_to_side_view(disp_engine_t* p) { set_view(p, &p->SideView); }
+EXPORT void disp_engine__set_view_to_top_view(disp_engine_t* p) { set_view(p, &p->TopView); }
+EXPORT void disp_engine__set_view_to_isometric_view(disp_engine_t* p) { set_view(p, &p->IsometricView); }
 
 /* Shifts the view by dx, dy view units. */
-EXPORT void disp_engine__translate_view(disp_engine2_t* p, double dx, double dy) {
+EXPORT void disp_engine__translate_view(disp_engine_t* p, double dx, double dy) {
     engine_t* e = engine_of(p);
     mat4d_t m = mat_scale_translate(1, 1, 1, dx, dy, 0);
     e->view = mat_mul(&m, &e->view);
 }
 
 /* Turns the view theta_0 radians about the screen's up axis and theta_1 about its right axis. */
-EXPORT void disp_engine__rotate_view(disp_engine2_t* p, double theta_0, double theta_1) {
+EXPORT void disp_engine__rotate_view(disp_engine_t* p, double theta_0, double theta_1) {
     engine_t* e = engine_of(p);
     mat4d_t ry = mat_rot(0, 1, 0, theta_0), rx = mat_rot(1, 0, 0, theta_1);
     mat4d_t m = mat_mul(&rx, &ry);
@@ -604,7 +604,7 @@ EXPORT void disp_engine__rotate_view(disp_engine2_t* p, double theta_0, double t
 
 /* Turns theta_0 about the model's z axis, so z keeps pointing the same way on screen, and theta_1
    about the screen's right axis. */
-EXPORT void disp_engine__rotate_view_without_height_adjustment(disp_engine2_t* p, double theta_0, double theta_1) {
+EXPORT void disp_engine__rotate_view_without_height_adjustment(disp_engine_t* p, double theta_0, double theta_1) {
     engine_t* e = engine_of(p);
     mat4d_t rz = mat_rot(0, 0, 1, theta_0), rx = mat_rot(1, 0, 0, theta_1);
     mat4d_t m = mat_mul(&e->view, &rz);
@@ -612,15 +612,15 @@ EXPORT void disp_engine__rotate_view_without_height_adjustment(disp_engine2_t* p
 }
 
 /* Zooms by (1 + ratio) per wheel step of dy. */
-EXPORT void disp_engine__transform_view_by_mouse_wheel_moving(disp_engine2_t* p, int dx, int dy, double ratio) {
+EXPORT void disp_engine__transform_view_by_mouse_wheel_moving(disp_engine_t* p, int dx, int dy, double ratio) {
     double f = pow(1 + ratio, dy);
     mat4d_t s = mat_scale_translate(f, f, f, 0, 0, 0);
     (void)dx;
-    p->t = mat_mul(&s, &p->t);
+    p->ScaleProj = mat_mul(&s, &p->ScaleProj);
 }
 
 /* A plain wheel scrolls the view by dx, dy pixels. */
-EXPORT void disp_engine__mouse_wheel_move(disp_engine2_t* p, int dx, int dy) {
+EXPORT void disp_engine__mouse_wheel_move(disp_engine_t* p, int dx, int dy) {
     double u = engine_of(p)->view_units_per_pixel;
     disp_engine__translate_view(p, dx * u, -dy * u);
 }
@@ -633,14 +633,14 @@ static int key_index(engine_t* e, const char* key) {
     return -1;
 }
 
-EXPORT void disp_engine__key_press(disp_engine2_t* p, const char* key) {
+EXPORT void disp_engine__key_press(disp_engine_t* p, const char* key) {
     engine_t* e = engine_of(p);
     if (!key || key_index(e, key) >= 0 || e->key_count == KEY_CAP) return;
     strncpy(e->keys[e->key_count], key, sizeof e->keys[0] - 1);
     e->keys[e->key_count++][sizeof e->keys[0] - 1] = 0;
 }
 
-EXPORT void disp_engine__key_release(disp_engine2_t* p, const char* key) {
+EXPORT void disp_engine__key_release(disp_engine_t* p, const char* key) {
     engine_t* e = engine_of(p);
     int i = key ? key_index(e, key) : -1;
     if (i < 0) return;
@@ -649,14 +649,14 @@ EXPORT void disp_engine__key_release(disp_engine2_t* p, const char* key) {
 }
 
 EXPORT int panel_state__is_key_pressed(panel_state_t* state, const char* key) {
-    engine_t* e = (engine_t*)((char*)state - offsetof(disp_engine2_t, PanelState));
+    engine_t* e = (engine_t*)((char*)state - offsetof(disp_engine_t, PanelState));
     return key && key_index(e, key) >= 0;
 }
 
-EXPORT void disp_engine__mouse_press(disp_engine2_t* p, int64_t button) { p->PanelState.mouse_buttons |= (int64_t)1 << button; }
-EXPORT void disp_engine__mouse_release(disp_engine2_t* p, int64_t button) { p->PanelState.mouse_buttons &= ~((int64_t)1 << button); }
+EXPORT void disp_engine__mouse_press(disp_engine_t* p, int64_t button) { p->PanelState.mouse_buttons |= (int64_t)1 << button; }
+EXPORT void disp_engine__mouse_release(disp_engine_t* p, int64_t button) { p->PanelState.mouse_buttons &= ~((int64_t)1 << button); }
 
-EXPORT void disp_engine__mouse_move(disp_engine2_t* p, int x, int y) {
+EXPORT void disp_engine__mouse_move(disp_engine_t* p, int x, int y) {
     panel_state_t* s = &p->PanelState;
     s->cursor_pre_x = s->cursor_x;
     s->cursor_pre_y = s->cursor_y;
@@ -665,7 +665,7 @@ EXPORT void disp_engine__mouse_move(disp_engine2_t* p, int x, int y) {
 }
 
 /* The cursor is gone: no movement is pending and no button stays held. */
-EXPORT void disp_engine__mouse_leave(disp_engine2_t* p) {
+EXPORT void disp_engine__mouse_leave(disp_engine_t* p) {
     panel_state_t* s = &p->PanelState;
     s->cursor_pre_x = s->cursor_x;
     s->cursor_pre_y = s->cursor_y;
@@ -674,7 +674,7 @@ EXPORT void disp_engine__mouse_leave(disp_engine2_t* p) {
 
 /* x, y is where the cursor is now; the drag is its way from the previous cursor position. The
    table's left button turns the view 0.01 radian per pixel, its right button shifts it. */
-EXPORT void disp_engine__transform_view_by_mouse_drag(disp_engine2_t* p, int x, int y, mouse_table_t* table) {
+EXPORT void disp_engine__transform_view_by_mouse_drag(disp_engine_t* p, int x, int y, mouse_table_t* table) {
     panel_state_t* s = &p->PanelState;
     int dx = x - s->cursor_pre_x, dy = y - s->cursor_pre_y;
     double u = engine_of(p)->view_units_per_pixel;
@@ -688,7 +688,7 @@ static int is_key(const char* key, const char* entry) { return entry && strcmp(k
 
 /* HOME and F1 to F4 set the preset views, PAGE_UP and PAGE_DOWN zoom, and the arrows turn the view
    by 15 degrees, or shift it by 10 pixels while the table's SHIFT is held. */
-EXPORT void disp_engine__transform_view_by_key_pressing(disp_engine2_t* p, const char* key, key_table_t* table) {
+EXPORT void disp_engine__transform_view_by_key_pressing(disp_engine_t* p, const char* key, key_table_t* table) {
     if (!key) return;
     engine_t* e = engine_of(p);
     double step = M_PI / 12, shift = 10 * e->view_units_per_pixel;
