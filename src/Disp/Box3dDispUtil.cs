@@ -31,9 +31,9 @@ public static class Box3dDispUtil
     {
         // Each box contributes 12 triangles (two per face), so the list is presized to avoid
         // growth.
-        List<tri3d_t> lt=new(boxs.Count()*12);
-        foreach (var a in boxs) { a.GetTris(lt); }
-        return Tri3dDispUtil.GetFaceDrawing(lt.ToArray());
+        List<tri3d_t> tris=new(boxs.Count()*12);
+        foreach (var box in boxs) { box.GetTris(tris); }
+        return Tri3dDispUtil.GetFaceDrawing(tris.ToArray());
     }
 
     /// <summary>
@@ -78,10 +78,10 @@ public static class Box3dDispUtil
     {
         // Sized exactly at 72 doubles per box, so the sequence is enumerated twice and must yield
         // the same count both times.
-        double[] st=new double[boxs.Count()*72];
+        double[] buf=new double[boxs.Count()*72];
         int p=0;
-        foreach (var b in boxs) { ToLineBuf(b, st, ref p ); }
-        return new( st, Stamp.V, 1, rebuildable );
+        foreach (var box in boxs) { ToLineBuf(box, buf, ref p ); }
+        return new( buf, Stamp.V, 1, rebuildable );
     }
 
     /// <summary>

@@ -11,12 +11,12 @@ namespace Hi.Disp;
 /// </summary>
 public sealed class PinDrawing : IDisplayee, Geom.IExpandToBox3d, IDisposable
 {
-    private IntPtr Dm;
-    private int DN; // Number of Display() calls in progress; disposal waits until it drops to zero.
-    private readonly string Dn;
+    private IntPtr handle;
+    private int displayCount; // Number of Display() calls in progress; disposal waits until it drops to zero.
+    private readonly string name;
 
     /// <summary>Pin text.</summary>
-    public string Name => Dn;
+    public string Name => name;
 
     /// <summary>
     /// Passed to the native drawing as the always-on-top flag. Defaults to false.
@@ -39,8 +39,8 @@ public sealed class PinDrawing : IDisplayee, Geom.IExpandToBox3d, IDisposable
     public PinDrawing(string name)
     {
         // A null name becomes empty so the native constructor always gets a string.
-        Dn = name ?? string.Empty;
-        Dm = PinDraw_Ctor(Name);
+        this.name = name ?? string.Empty;
+        handle = PinDraw_Ctor(Name);
     }
 
     public void Display(Bind bind)
@@ -51,17 +51,17 @@ public sealed class PinDrawing : IDisplayee, Geom.IExpandToBox3d, IDisposable
     public unsafe void Display(Bind bind, vec3d_t p)
     {
         // Counted before reading the handle so disposal sees this call and waits for it.
-        Interlocked.Increment(ref DN);
+        Interlocked.Increment(ref displayCount);
         try
         {
-            var This = Dm;
+            var This = handle;
             if (This == IntPtr.Zero)
                 return;
             PinDraw_Display(This, bind.bind, p.x, p.y, p.z, IsAlwaysOnTop ? 1 : 0, ProbeBiasPx);
         }
         finally
         {
-            Interlocked.Decrement(ref DN);
+            Interlocked.Decrement(ref displayCount);
         }
     }
 
@@ -71,26 +71,26 @@ public sealed class PinDrawing : IDisplayee, Geom.IExpandToBox3d, IDisposable
 
     private void Dispose(bool disposing)
     {
-        if (DP)
+        if (disposed)
             return;
         // Clearing the handle first makes new Display calls return early before the native object
         // is freed.
-        var d = Interlocked.Exchange(ref Dm, IntPtr.Zero);
+        var d = Interlocked.Exchange(ref handle, IntPtr.Zero);
         if (d != IntPtr.Zero)
         {
             var w = new SpinWait();
             // Wait for Display calls already inside the native call; freeing while one runs would
             // leave it using a destroyed object.
-            while (Volatile.Read(in DN) != 0)
+            while (Volatile.Read(in displayCount) != 0)
                 w.SpinOnce();
             PinDraw_Dtor(d);
         }
 
         // Set even when the handle was already zero, so later calls return at once.
-        DP = true;
+        disposed = true;
     }
 
-    private bool DP = false;
+    private bool disposed = false;
     /// <summary>
     /// The finalizer path also frees the native handle when Dispose was never called.
     /// </summary>

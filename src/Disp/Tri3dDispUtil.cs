@@ -23,14 +23,14 @@ public static class Tri3dDispUtil
     /// </summary>
     public static int ToFaceBuf(this tri3d_t src, double[] dst, ref int p)
     {
-        var Break = GetSpan(dst, p, 6 * 3);
+        var span = GetSpan(dst, p, 6 * 3);
         var normal = src.GetNormal();
-        Break[0] = normal;
-        Break[1] = src.p0;
-        Break[2] = normal;
-        Break[3] = src.p1;
-        Break[4] = normal;
-        Break[5] = src.p2;
+        span[0] = normal;
+        span[1] = src.p0;
+        span[2] = normal;
+        span[3] = src.p1;
+        span[4] = normal;
+        span[5] = src.p2;
         p += 6 * 3;
         return 6 * 3;
     }
@@ -42,12 +42,12 @@ public static class Tri3dDispUtil
     public static Drawing GetFaceDrawing(this IEnumerable<tri3d_t> tris)
     {
         // The sequence is enumerated twice, so it must give the same triangles both times.
-        var i = tris.Count();
-        double[] a = new double[6 * 3 * i];
-        var j = 0;
-        foreach (var k in tris)
-            k.ToFaceBuf(a, ref j);
-        return new Drawing(a, Stamp.NV, 4 /*GL_TRIANGLES*/);
+        var count = tris.Count();
+        double[] buf = new double[6 * 3 * count];
+        var p = 0;
+        foreach (var tri in tris)
+            tri.ToFaceBuf(buf, ref p);
+        return new Drawing(buf, Stamp.NV, 4 /*GL_TRIANGLES*/);
     }
 
     /// <summary>
@@ -56,13 +56,13 @@ public static class Tri3dDispUtil
     /// </summary>
     public static int ToLineBuf(this tri3d_t src, double[] dst, ref int p)
     {
-        var Break = GetSpan(dst, p, 6 * 3);
-        Break[0] = src.p0;
-        Break[1] = src.p1;
-        Break[2] = src.p1;
-        Break[3] = src.p2;
-        Break[4] = src.p2;
-        Break[5] = src.p0;
+        var span = GetSpan(dst, p, 6 * 3);
+        span[0] = src.p0;
+        span[1] = src.p1;
+        span[2] = src.p1;
+        span[3] = src.p2;
+        span[4] = src.p2;
+        span[5] = src.p0;
         p += 6 * 3;
         return 6 * 3;
     }
@@ -72,12 +72,12 @@ public static class Tri3dDispUtil
     /// </summary>
     public static Drawing ToLineDrawing(this IEnumerable<tri3d_t> tris)
     {
-        var i = tris.Count();
-        double[] a = new double[6 * 3 * i];
-        var j = 0;
-        foreach (var k in tris)
-            k.ToLineBuf(a, ref j);
-        return new Drawing(a, Stamp.V, 1 /*GL_LINES*/);
+        var count = tris.Count();
+        double[] buf = new double[6 * 3 * count];
+        var p = 0;
+        foreach (var tri in tris)
+            tri.ToLineBuf(buf, ref p);
+        return new Drawing(buf, Stamp.V, 1 /*GL_LINES*/);
     }
 
 
@@ -87,20 +87,20 @@ public static class Tri3dDispUtil
     /// </summary>
     public static int ToSparkleLineBuf(this tri3d_t src, double[] dst, ref int p)
     {
-        var Break = GetSpan(dst, p, 12 * 3);
+        var span = GetSpan(dst, p, 12 * 3);
         var normal = src.GetNormal();
-        Break[0] = normal;
-        Break[1] = src.p0;
-        Break[2] = normal;
-        Break[3] = src.p1;
-        Break[4] = normal;
-        Break[5] = src.p1;
-        Break[6] = normal;
-        Break[7] = src.p2;
-        Break[8] = normal;
-        Break[9] = src.p2;
-        Break[10] = normal;
-        Break[11] = src.p0;
+        span[0] = normal;
+        span[1] = src.p0;
+        span[2] = normal;
+        span[3] = src.p1;
+        span[4] = normal;
+        span[5] = src.p1;
+        span[6] = normal;
+        span[7] = src.p2;
+        span[8] = normal;
+        span[9] = src.p2;
+        span[10] = normal;
+        span[11] = src.p0;
         p += 12 * 3;
         return 12 * 3;
     }
@@ -110,12 +110,12 @@ public static class Tri3dDispUtil
     /// </summary>
     public static Drawing ToSparkleLineDrawing(this IEnumerable<tri3d_t> tris)
     {
-        var i = tris.Count();
-        double[] a = new double[12 * 3 * i];
-        var j = 0;
-        foreach (var k in tris)
-            k.ToSparkleLineBuf(a, ref j);
-        return new Drawing(a, Stamp.NV, 1 /*GL_LINES*/);
+        var count = tris.Count();
+        double[] buf = new double[12 * 3 * count];
+        var p = 0;
+        foreach (var tri in tris)
+            tri.ToSparkleLineBuf(buf, ref p);
+        return new Drawing(buf, Stamp.NV, 1 /*GL_LINES*/);
     }
 
     public static void Display(this tri3d_t src, Bind bind)

@@ -11,16 +11,16 @@ public static class Vec3dDispUtil
     public static Drawing ToLineStripDrawing(this IList<vec3d_t> points)
     {
         // Three doubles per point; an empty list gives an empty buffer.
-        var B = new double[points.Count * 3];
-        var b = 0;
-        foreach (var c in points)
+        var buf = new double[points.Count * 3];
+        var p = 0;
+        foreach (var point in points)
         {
-            B[b++] = c.X;
-            B[b++] = c.Y;
-            B[b++] = c.Z;
+            buf[p++] = point.X;
+            buf[p++] = point.Y;
+            buf[p++] = point.Z;
         }
 
-        return new Drawing(B, Stamp.V, 3 /*GL_LINE_STRIP*/);
+        return new Drawing(buf, Stamp.V, 3 /*GL_LINE_STRIP*/);
     }
 
     public static void Display(this vec3d_t src, Bind bind)
@@ -40,18 +40,18 @@ public static class Vec3dDispUtil
         int glPrimitive)
     {
         var len = src.Count;
-        double[] a = new double[len * 3];
+        double[] buf = new double[len * 3];
         var i = 0;
         var j = 0;
 
         for (; i < len; i++)
         {
-            var B = src[i];
-            a[j++] = B.x;
-            a[j++] = B.y;
-            a[j++] = B.z;
+            var point = src[i];
+            buf[j++] = point.x;
+            buf[j++] = point.y;
+            buf[j++] = point.z;
         }
 
-        Drawing.Display(bind, a, stamp, glPrimitive);
+        Drawing.Display(bind, buf, stamp, glPrimitive);
     }
 }
