@@ -570,17 +570,17 @@ namespace Hi.Disp {
 				var handler = FrameReady;
 				// A frame is dropped when no handler is attached or the native side passes a null
 				// frame pointer.
-				if (handler == null || (nuint)(nint)f == 0) return;
+				if (handler == null || f == null) return;
 
 				handler(f->Data, f->Width, f->Height,
-					FramePins.Create(f, cPins));
+					FramePins.Create(f, pinScratch));
 			}
 			finally {
 				ExitInUseRegionInThreadContext();
 			}
 		}
 
-		readonly FramePinScratchField cPins = new();
+		readonly FramePinScratchField pinScratch = new();
 
 		DispEngine() {}
 		public DispEngine(IDisplayee displayee) {
@@ -1079,26 +1079,26 @@ namespace Hi.Disp {
 					// Each finger's previous position is rebuilt as its current position minus its
 					// last delta. A finger with no delta yet uses its current position, so it
 					// counts as not having moved.
-					vec2d_t residualDeltaA = new vec2d_t(pos1.x, pos1.y);
-					vec2d_t residualDeltaB = new vec2d_t(pos2.x, pos2.y);
+					vec2d_t prePos1 = new vec2d_t(pos1.x, pos1.y);
+					vec2d_t prePos2 = new vec2d_t(pos2.x, pos2.y);
 					if (touchDeltas.TryGetValue(id1, out var rawDelta1))
-						residualDeltaA = new vec2d_t(pos1 - rawDelta1);
+						prePos1 = new vec2d_t(pos1 - rawDelta1);
 					if (touchDeltas.TryGetValue(id2, out var rawDelta2))
-						residualDeltaB = new vec2d_t(pos2 - rawDelta2);
+						prePos2 = new vec2d_t(pos2 - rawDelta2);
 
-					// Finger B is passed as the primary point, so in the rotate case the view
-					// turns by finger B's movement.
-					RotateAndScaleByTouchPad(residualDeltaB, new vec2d_t(pos2.x, pos2.y),
-						residualDeltaA, new vec2d_t(pos1.x, pos1.y));
+					// The second finger is passed as the primary point, so in the rotate case the
+					// view turns by the second finger's movement.
+					RotateAndScaleByTouchPad(prePos2, new vec2d_t(pos2.x, pos2.y),
+						prePos1, new vec2d_t(pos1.x, pos1.y));
 				}
 				else if (touchPositions.Count >= 3) {
 					
-					double dx             = newPos.x - oldPos.x;
-					double dy             = newPos.y - oldPos.y;
+					int dx                = newPos.x - oldPos.x;
+					int dy                = newPos.y - oldPos.y;
 					const double zoomRatio = 0.01;
-					MouseWheelTransform((int)dx, (int)dy, zoomRatio);
+					MouseWheelTransform(dx, dy, zoomRatio);
 				}
-				touchPositions[touchId] = new Vec2i(newPos.x, newPos.y);
+				touchPositions[touchId] = newPos;
 			}
 		}
 
@@ -1235,7 +1235,7 @@ namespace Hi.Disp {
 			// so 640x480 gives 1,228,800 bytes.
 			void CaptureToFile(Surface* frame, void* userData) =>
 				WriteBmp(filePath,
-				         new Span<byte>((void*)frame->Data, frame->Width * frame->Height * 4).ToArray(),
+				         new Span<byte>(frame->Data, frame->Width * frame->Height * 4).ToArray(),
 				         frame->Width, frame->Height);
 			Snapshot(CaptureToFile, null);
 		}
@@ -1259,7 +1259,7 @@ namespace Hi.Disp {
 		public void Snapshot(string filePath, int panelWidth, int panelHeight) {
 			void CaptureToFile(Surface* frame, void* userData) =>
 				WriteBmp(filePath,
-				         new Span<byte>((void*)frame->Data, frame->Width * frame->Height * 4).ToArray(),
+				         new Span<byte>(frame->Data, frame->Width * frame->Height * 4).ToArray(),
 				         frame->Width, frame->Height);
 			Snapshot(CaptureToFile, null, panelWidth, panelHeight);
 		}
@@ -1278,12 +1278,11 @@ namespace Hi.Disp {
 			
 			int bytesPerPixel = 4; 
 			int stride        = width * bytesPerPixel;
-			int rowSize       = 54 + stride * height;
+			int fileSize      = 54 + stride * height;
 			using var fs     = new FileStream(filePath, FileMode.Create);
 			using var writer = new BinaryWriter(fs);
 			writer.Write((byte)'B'); writer.Write((byte)'M');
-			// Holds the total file size (header plus pixel data) despite the variable name.
-			writer.Write(rowSize);
+			writer.Write(fileSize);
 			writer.Write(0);
 			writer.Write(54);
 			writer.Write(40);
