@@ -20,17 +20,17 @@ namespace Conversions
                 // mirror bytes.
                 var newLength = Math.Max(id+1,this._entries.Length*2);
                 Array.Resize(ref this._entries,newLength);
-                Array.Resize(ref this._mirrors,newLength*64);
+                Array.Resize(ref this._mirrors,newLength*ViewState.BufferSize);
             }
 
-            var current = new ReadOnlySpan<byte>(source,64);
-            var mirror = new Span<byte>(this._mirrors,id*64,64);
+            var current = new ReadOnlySpan<byte>(source,ViewState.BufferSize);
+            var mirror = new Span<byte>(this._mirrors,id*ViewState.BufferSize,ViewState.BufferSize);
             // The cached string is reused only while all 64 bytes match the copy taken last time.
             if (this._entries[id]!=null&&mirror.SequenceEqual(current))return this._entries[id];
             
             current.CopyTo(mirror);
             // The text ends at the first zero byte, or at 64 bytes if there is none.
-            int length=0;for(;length<64&&source[length]!=0;length++);
+            int length=0;for(;length<ViewState.BufferSize&&source[length]!=0;length++);
 
             return this._entries[id] = Encoding.UTF8.GetString(source,length);
         }
