@@ -1,4 +1,3 @@
-using Hi.Disp;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -11,14 +10,9 @@ namespace Hi.Disp
         /// Configs are stored per key and shared. Callers mutate the returned config in place
         /// instead of getting a copy.
         /// </summary>
-        public static ConcurrentDictionary<object,DispEngineConfig> KeyToDispEngineConfigDictionary=>DispFrameUtil._keyToDispEngineConfigDictionaryVar;
+        public static ConcurrentDictionary<object,DispEngineConfig> KeyToDispEngineConfigDictionary {get;}=new ConcurrentDictionary<object,DispEngineConfig>();
 
-        private static Action<string,DispEngineConfig> _updateByDispEngineConfigFunc;
-        public static Action<string,DispEngineConfig> UpdateByDispEngineConfigFunc
-        {
-            get=>DispFrameUtil._updateByDispEngineConfigFunc;
-            set=>DispFrameUtil._updateByDispEngineConfigFunc=value;
-        }
+        public static Action<string,DispEngineConfig> UpdateByDispEngineConfigFunc {get;set;}
 
         /// <summary>
         /// An unknown key does nothing, and the callback is not invoked.
@@ -76,6 +70,5 @@ namespace Hi.Disp
         {
             DispFrameUtil.KeyToDispEngineConfigDictionary.Clear();
         }
-        private static readonly ConcurrentDictionary<object,DispEngineConfig> _keyToDispEngineConfigDictionaryVar=new ConcurrentDictionary<object,DispEngineConfig>();
     }
 }

@@ -54,7 +54,7 @@ namespace Hi.Disp
         private bool PrintMembers(System.Text.StringBuilder a)
         {
             a.Append(StringResources.GetString221());
-            a.Append((object)this.Name);
+            a.Append(this.Name);
             a.Append(StringResources.GetString222());
             a.Append(this.X.ToString());
             a.Append(StringResources.GetString223());

@@ -124,10 +124,10 @@ public class TopoStl3HfrSmoothDisplayee : IDisplayee, IExpandToBox3d, IDisposabl
         var i = 0;
         foreach (var tri in Source.TtStock.Tris)
         {
-            var faceVec = GetVertexNormals(tri);
+            var vertexNormals = GetVertexNormals(tri);
             for (var k = 0; k < 3; k++)
             {
-                span[i++] = faceVec[k];
+                span[i++] = vertexNormals[k];
                 span[i++] = tri.Ps[k].Position.ToVec3d();
             }
         }
